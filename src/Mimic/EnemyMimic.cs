@@ -434,7 +434,7 @@ namespace RepoMimicMod.Mimic
                 return;
             }
 
-            VoiceSnippet snippet = VoiceSnippetManager.Instance.SelectBestSnippet(_disguiseSteamId, allowForeign: true);
+            VoiceSnippet snippet = VoiceSnippetManager.Instance.SelectBestSnippet(_disguiseSteamId, allowFallback: true);
             if (snippet == null)
             {
                 return;
@@ -3647,7 +3647,7 @@ namespace RepoMimicMod.Mimic
             foreach (PlayerAvatar candidate in livingCandidates)
             {
                 string sid = RepoReflection.GetPlayerSteamId(candidate);
-                bool hasKnownVoice = VoiceSnippetManager.Instance.SelectBestSnippet(sid, allowForeign: false) != null;
+                bool hasKnownVoice = VoiceSnippetManager.Instance.SelectBestSnippet(sid, allowFallback: false) != null;
                 float distToCand = Vector3.Distance(transform.position, candidate.transform.position);
                 // Example: a player with a recorded voice 20 metres away scores 10 to 13, and one
                 // without 48 metres away scores 12 to 15, so either can win.

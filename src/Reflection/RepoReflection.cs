@@ -54,6 +54,7 @@ namespace RepoMimicMod.Reflection
         public static readonly FieldInfo EnemyHealthMaterialHurtColor = AccessTools.Field(typeof(EnemyHealth), "materialHurtColor");
         public static readonly FieldInfo EnemyHealthMaterialHurtAmount = AccessTools.Field(typeof(EnemyHealth), "materialHurtAmount");
         public static readonly FieldInfo EnemyHealthHurtColor = AccessTools.Field(typeof(EnemyHealth), "hurtColor");
+        public static readonly FieldInfo EnemyHealthOnObjectHurtPhysObject = AccessTools.Field(typeof(EnemyHealth), "onObjectHurtPhysObject");
 
         public static readonly FieldInfo EnemyNavMeshAgentComponent = AccessTools.Field(typeof(EnemyNavMeshAgent), "Agent");
 
@@ -61,6 +62,8 @@ namespace RepoMimicMod.Reflection
         public static readonly FieldInfo EnemyRigidbodyGrabbed = AccessTools.Field(typeof(EnemyRigidbody), "grabbed");
         public static readonly FieldInfo EnemyRigidbodyOnGrabbedPlayer = AccessTools.Field(typeof(EnemyRigidbody), "onGrabbedPlayerAvatar");
         public static readonly FieldInfo EnemyRigidbodyOnTouchPlayer = AccessTools.Field(typeof(EnemyRigidbody), "onTouchPlayerAvatar");
+        public static readonly FieldInfo EnemyRigidbodyOnTouchGrabbedPhysObject = AccessTools.Field(typeof(EnemyRigidbody), "onTouchGrabbedPhysObject");
+        public static readonly FieldInfo EnemyRigidbodyOnTouchGrabbedPosition = AccessTools.Field(typeof(EnemyRigidbody), "onTouchGrabbedPosition");
 
         public static readonly FieldInfo PlayerAvatarName = AccessTools.Field(typeof(PlayerAvatar), "playerName");
         public static readonly FieldInfo PlayerAvatarSteamId = AccessTools.Field(typeof(PlayerAvatar), "steamID");
@@ -89,6 +92,12 @@ namespace RepoMimicMod.Reflection
         public static readonly FieldInfo PlayerAvatarVisualsTalkAnim = AccessTools.Field(typeof(PlayerAvatarVisuals), "playerAvatarTalkAnimation");
 
         public static readonly FieldInfo PlayerCosmeticsColorsEquipped = AccessTools.Field(typeof(PlayerCosmetics), "colorsEquipped");
+
+        public static readonly FieldInfo PlayerHealthHealth = AccessTools.Field(typeof(PlayerHealth), "health");
+
+        public static readonly FieldInfo FlashlightControllerBaseIntensity = AccessTools.Field(typeof(FlashlightController), "baseIntensity");
+
+        public static readonly FieldInfo GameplayManagerPlayerNames = AccessTools.Field(typeof(GameplayManager), "playerNames");
 
         public static readonly FieldInfo PhysGrabberCurrentlyLookingAtPhysGrabObject = AccessTools.Field(typeof(PhysGrabber), "currentlyLookingAtPhysGrabObject");
         public static readonly FieldInfo PhysGrabberGrabbedPhysGrabObject = AccessTools.Field(typeof(PhysGrabber), "grabbedPhysGrabObject");
@@ -147,11 +156,14 @@ namespace RepoMimicMod.Reflection
             ("EnemyHealth.materialHurtColor", EnemyHealthMaterialHurtColor),
             ("EnemyHealth.materialHurtAmount", EnemyHealthMaterialHurtAmount),
             ("EnemyHealth.hurtColor", EnemyHealthHurtColor),
+            ("EnemyHealth.onObjectHurtPhysObject", EnemyHealthOnObjectHurtPhysObject),
             ("EnemyNavMeshAgent.Agent", EnemyNavMeshAgentComponent),
             ("EnemyRigidbody.rb", EnemyRigidbodyRb),
             ("EnemyRigidbody.grabbed", EnemyRigidbodyGrabbed),
             ("EnemyRigidbody.onGrabbedPlayerAvatar", EnemyRigidbodyOnGrabbedPlayer),
             ("EnemyRigidbody.onTouchPlayerAvatar", EnemyRigidbodyOnTouchPlayer),
+            ("EnemyRigidbody.onTouchGrabbedPhysObject", EnemyRigidbodyOnTouchGrabbedPhysObject),
+            ("EnemyRigidbody.onTouchGrabbedPosition", EnemyRigidbodyOnTouchGrabbedPosition),
             ("PlayerAvatar.playerName", PlayerAvatarName),
             ("PlayerAvatar.steamID", PlayerAvatarSteamId),
             ("PlayerAvatar.isLocal", PlayerAvatarIsLocal),
@@ -175,6 +187,9 @@ namespace RepoMimicMod.Reflection
             ("PlayerAvatarVisuals.animator", PlayerAvatarVisualsAnimator),
             ("PlayerAvatarVisuals.playerAvatarTalkAnimation", PlayerAvatarVisualsTalkAnim),
             ("PlayerCosmetics.colorsEquipped", PlayerCosmeticsColorsEquipped),
+            ("PlayerHealth.health", PlayerHealthHealth),
+            ("FlashlightController.baseIntensity", FlashlightControllerBaseIntensity),
+            ("GameplayManager.playerNames", GameplayManagerPlayerNames),
             ("PhysGrabber.currentlyLookingAtPhysGrabObject", PhysGrabberCurrentlyLookingAtPhysGrabObject),
             ("PhysGrabber.grabbedPhysGrabObject", PhysGrabberGrabbedPhysGrabObject),
             ("PhysGrabHinge.closed", PhysGrabHingeClosed),

@@ -1,5 +1,5 @@
 // Stand-in for Unity's player loop, Time, Debug and Application. Engine.Step(dt) is one frame:
-// Start, Update, coroutines, LateUpdate, then the destroys asked for during the frame.
+// rigidbodies, Start, Update, nav agents, coroutines, LateUpdate, audio, then the destroys asked for during the frame.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -65,13 +65,16 @@ namespace UnityEngine
             Time.time += dt;
             Time.frameCount++;
             BeforeUpdate?.Invoke();
+            Rigidbody.StepAll(dt);
             var behaviours = AllGameObjects.Where(g => g && g.activeInHierarchy).SelectMany(g => g.components.OfType<MonoBehaviour>()).ToList();
             foreach (var mb in behaviours)
                 if (mb && mb.isActiveAndEnabled && !mb.started) { mb.started = true; Message(mb, "Start"); }
             foreach (var mb in behaviours) if (mb && mb.isActiveAndEnabled && mb.started) Message(mb, "Update");
+            UnityEngine.AI.NavMeshAgent.StepAll(dt);
             foreach (var mb in behaviours)
                 foreach (var co in mb.coroutines.ToList()) if (mb && mb.gameObject.activeInHierarchy) Advance(co);
             foreach (var mb in behaviours) if (mb && mb.isActiveAndEnabled && mb.started) Message(mb, "LateUpdate");
+            AudioSource.MixAll(dt);
             foreach (var d in DelayedDestroy.Where(d => d.At <= Time.time).ToList()) { DelayedDestroy.Remove(d); PendingDestroy.Add(d.Obj); }
             var pending = PendingDestroy.ToList();
             PendingDestroy.Clear();

@@ -82,6 +82,7 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => gameObject.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
         public T[] GetComponentsInParent<T>() => gameObject.GetComponentsInParent<T>();
@@ -193,10 +194,11 @@ namespace UnityEngine
         public GameObject(string name, params Type[] types)
         {
             this.name = name;
-            transform = new Transform { gameObject = this };
+            // A RectTransform among the types takes the place of the Transform, as in Unity.
+            transform = types.Contains(typeof(RectTransform)) ? new RectTransform { gameObject = this } : new Transform { gameObject = this };
             components.Add(transform);
             Engine.AllGameObjects.Add(this);
-            foreach (Type t in types) AddComponent(t);
+            foreach (Type t in types) if (t != typeof(RectTransform)) AddComponent(t);
         }
 
         internal GameObject(string name, Transform existing)
@@ -252,6 +254,9 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) =>
             transform.Subtree().Where(t => includeInactive || t.gameObject.activeInHierarchy)
                 .SelectMany(t => t.gameObject.components.Where(c => c).OfType<T>()).ToArray();
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) =>
+            transform.Subtree().Where(t => includeInactive || t.gameObject.activeInHierarchy)
+                .SelectMany(t => t.gameObject.components.Where(c => c && type.IsInstanceOfType(c))).ToArray();
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { result.Clear(); result.AddRange(GetComponentsInChildren<T>(includeInactive)); }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
@@ -474,9 +479,12 @@ namespace UnityEngine
             {
                 case null: return null;
                 case Object o: return map.TryGetValue(o, out var m) ? m : o;
-                case Array a when !a.GetType().GetElementType().IsPrimitive:
+                case UnityEngine.Events.UnityEventBase ev: return ev.CloneWithoutRuntimeListeners();
+                case Array a:
+                    // Arrays are copied (a clone must not share the storage of, say, a dictionary it copied).
                     var arr = (Array)a.Clone();
-                    for (int i = 0; i < arr.Length; i++) arr.SetValue(MapValue(arr.GetValue(i), map, seen), i);
+                    if (!a.GetType().GetElementType().IsPrimitive)
+                        for (int i = 0; i < arr.Length; i++) arr.SetValue(MapValue(arr.GetValue(i), map, seen), i);
                     return arr;
                 case IList list when v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>):
                     var copy = (IList)Activator.CreateInstance(v.GetType());
