@@ -1,0 +1,45 @@
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using HarmonyLib;
+using Xunit;
+
+namespace RepoMimicMod.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void PluginStartsBindsEveryKeyAppliesPatchesAndReadsChangedValuesBack()
+        {
+            string dir = TestWorld.Start();
+
+            Assert.Contains(TestWorld.Log, l => l.Contains("Mimic 1.0.0 loaded."));
+            string cfg = File.ReadAllText(TestWorld.ConfigPath(dir));
+            foreach (FieldInfo entry in typeof(MimicConfig).GetFields(BindingFlags.Public | BindingFlags.Static))
+                Assert.Contains($"\n{entry.Name} = ", cfg);
+
+            // Every patch method of every patch class in the mod's assembly is applied to its target.
+            int targets = 0;
+            foreach (var type in typeof(MimicPlugin).Assembly.GetTypes())
+            {
+                var onClass = type.GetCustomAttributes<HarmonyPatch>().FirstOrDefault();
+                if (onClass == null) continue;
+                foreach (var method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    var onMethod = method.GetCustomAttributes<HarmonyPatch>().FirstOrDefault();
+                    if (onMethod == null) continue;
+                    var target = AccessTools.Method(onClass.info.declaringType, onMethod.info.methodName);
+                    Assert.Contains(MimicPlugin.PluginGuid, Harmony.GetPatchInfo(target)?.Owners ?? new string[0]);
+                    targets++;
+                }
+            }
+            Assert.Equal(9, targets);
+
+            TestWorld.SetConfig(dir, "Enabled", "false");
+            TestWorld.SetConfig(dir, "MaxSnippetsPerPlayer", "5");
+            TestWorld.Start(dir);
+            Assert.False(MimicConfig.Enabled.Value);
+            Assert.Equal(5, MimicConfig.MaxSnippetsPerPlayer.Value);
+        }
+    }
+}
