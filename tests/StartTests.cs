@@ -29,7 +29,7 @@ namespace RepoMimicMod.Tests
                     var onMethod = method.GetCustomAttributes<HarmonyPatch>().FirstOrDefault();
                     if (onMethod == null) continue;
                     var target = AccessTools.Method(onClass.info.declaringType, onMethod.info.methodName);
-                    Assert.Contains(MimicPlugin.PluginGuid, Harmony.GetPatchInfo(target)?.Owners ?? new string[0]);
+                    Assert.Contains(MimicPlugin.PluginGuid, Harmony.GetPatchInfo(target)?.Owners.ToArray() ?? new string[0]);
                     targets++;
                 }
             }
