@@ -33,7 +33,7 @@ namespace RepoMimicMod.Tests
                     targets++;
                 }
             }
-            Assert.Equal(9, targets);
+            Assert.Equal(10, targets);
 
             TestWorld.SetConfig(dir, "Enabled", "false");
             TestWorld.SetConfig(dir, "MaxSnippetsPerPlayer", "5");
