@@ -523,8 +523,8 @@ namespace RepoMimicMod.Mimic
             }
 
             // A stun always takes over. Forced leave applies only when not stunned, and only
-            // outside Retreat and Despawn, so Retreat is entered once and Despawn is never pulled
-            // back into it.
+            // outside Retreat, Despawn and a door detour (which resumes its own state within 1.25
+            // seconds), so Retreat is entered once and Despawn is never pulled back into it.
             if (_enemy.IsStunned())
             {
                 if (_state != MimicAiState.Stunned)
@@ -532,7 +532,7 @@ namespace RepoMimicMod.Mimic
                     TransitionTo(MimicAiState.Stunned);
                 }
             }
-            else if (SemiFunc.EnemyForceLeave(_enemy) && _state != MimicAiState.Retreat && _state != MimicAiState.Despawn)
+            else if (SemiFunc.EnemyForceLeave(_enemy) && _state != MimicAiState.Retreat && _state != MimicAiState.Despawn && _state != MimicAiState.OpenDoor)
             {
                 TransitionTo(MimicAiState.Retreat);
             }
@@ -801,9 +801,10 @@ namespace RepoMimicMod.Mimic
             float totalWeight = 0f;
             for (int index = 0; index < weights.Count; index++)
             {
-                // The weight of the activity just finished is cut to a quarter. The list always
-                // holds at least four entries, so the count test always passes here.
-                float candidateWeight = weights[index].act == _blendActivity && weights.Count > 1
+                // The weight of the activity just finished is cut to a quarter (none has finished
+                // on the initial pick). The list always holds at least four entries, so the count
+                // test always passes here.
+                float candidateWeight = !initial && weights[index].act == _blendActivity && weights.Count > 1
                     ? weights[index].weight * 0.25f
                     : weights[index].weight;
                 totalWeight += candidateWeight;
@@ -1734,10 +1735,11 @@ namespace RepoMimicMod.Mimic
             }
 
             // A new roam point is picked on arrival within 1.3 metres, or once 8.5 seconds have
-            // passed in this state.
+            // passed since the last pick.
             if (ReachedDestination(1.3f) || _stateTimer > 8.5f)
             {
                 _hasDestination = false;
+                _stateTimer = 0f;
             }
         }
 
@@ -2222,6 +2224,7 @@ namespace RepoMimicMod.Mimic
                 _state = _doorStateBefore;
                 _stateTimer = 0f;
                 _enemy.CurrentState = _state == MimicAiState.Investigate ? EnemyState.Investigate :
+                                      (_state == MimicAiState.Retreat || _state == MimicAiState.Despawn) ? EnemyState.Despawn :
                                       (_state == MimicAiState.SabotageValuable || _state == MimicAiState.HazardPush) ? EnemyState.Sneak : EnemyState.Roaming;
                 BroadcastNetworkState();
             }
@@ -3647,7 +3650,7 @@ namespace RepoMimicMod.Mimic
             foreach (PlayerAvatar candidate in livingCandidates)
             {
                 string sid = RepoReflection.GetPlayerSteamId(candidate);
-                bool hasKnownVoice = VoiceSnippetManager.Instance.SelectBestSnippet(sid, allowFallback: false) != null;
+                bool hasKnownVoice = VoiceSnippetManager.Instance.HasSnippetsFor(sid);
                 float distToCand = Vector3.Distance(transform.position, candidate.transform.position);
                 // Example: a player with a recorded voice 20 metres away scores 10 to 13, and one
                 // without 48 metres away scores 12 to 15, so either can win.

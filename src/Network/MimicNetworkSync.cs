@@ -9,7 +9,7 @@ using RepoMimicMod.Voice;
 
 namespace RepoMimicMod.Network
 {
-    public sealed class MimicNetworkSync : IOnEventCallback
+    public sealed class MimicNetworkSync : IOnEventCallback, IMatchmakingCallbacks
     {
         public static MimicNetworkSync Instance { get; } = new MimicNetworkSync();
 
@@ -54,6 +54,13 @@ namespace RepoMimicMod.Network
             _incomingClips.Clear();
             _broadcastedClipIds.Clear();
             _deferredVoicePlays.Clear();
+        }
+
+        // Clip IDs and clips belong to one room: a later room starts with none.
+        public void OnLeftRoom()
+        {
+            ClearSessionCaches();
+            VoiceSnippetManager.Instance.ClearAll();
         }
 
         public void BroadcastState(int mimicViewId, byte aiState, string disguiseSteamId, int disguisePlayerViewId, byte postureFlags, Vector3 lookTarget)

@@ -122,7 +122,7 @@ namespace RepoMimicMod.Voice
             string name = RepoReflection.GetPlayerName(avatar);
             int sampleRate = _outputSampleRate > 0 ? _outputSampleRate : 48000;
 
-            var buffer = VoiceSnippetManager.Instance.GetOrCreateBuffer(steamId, name);
+            var buffer = VoiceSnippetManager.Instance.GetOrCreateBuffer(steamId, name, _isTts);
             buffer.PushInterleavedFloat(data, Math.Max(1, channels), sampleRate);
         }
     }

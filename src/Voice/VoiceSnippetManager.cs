@@ -68,17 +68,20 @@ namespace RepoMimicMod.Voice
         {
         }
 
-        public PlayerVoiceCaptureBuffer GetOrCreateBuffer(string steamId, string speakerName)
+        public PlayerVoiceCaptureBuffer GetOrCreateBuffer(string steamId, string speakerName, bool tts = false)
         {
             // Players without a Steam ID share a buffer keyed by display name; the "name:" prefix
-            // keeps these keys apart from Steam IDs.
+            // keeps these keys apart from Steam IDs. A speaker's TTS gets its own buffer (its clips
+            // are still stored under the speaker's key), since it plays while the voice stream runs
+            // and the two streams must not interleave in one utterance.
             string key = string.IsNullOrEmpty(steamId) ? "name:" + speakerName : steamId;
+            string bufferKey = tts ? key + "#tts" : key;
             lock (_buffersLock)
             {
-                if (!_captureBuffers.TryGetValue(key, out var buffer))
+                if (!_captureBuffers.TryGetValue(bufferKey, out var buffer))
                 {
                     buffer = new PlayerVoiceCaptureBuffer(key, speakerName);
-                    _captureBuffers[key] = buffer;
+                    _captureBuffers[bufferKey] = buffer;
                 }
                 else
                 {
@@ -179,6 +182,10 @@ namespace RepoMimicMod.Voice
         }
 
         public int TotalSnippetCount => _allSnippets.Count;
+
+        /// <summary>Whether this speaker has clips, without marking any as played.</summary>
+        public bool HasSnippetsFor(string? steamId) =>
+            !string.IsNullOrEmpty(steamId) && _snippetsBySteamId.TryGetValue(steamId!, out var list) && list.Count > 0;
 
         public string BuildStatsSummary()
         {

@@ -593,15 +593,14 @@ public class RarityPreset : ScriptableObject
 public class PrefabRef
 {
     private GameObject _prefab;
+    private string _resourcePath;
 
-    public string ResourcePath { get; private set; } = string.Empty;
-    public string PrefabName => _prefab != null ? _prefab.name : ResourcePath;
     public GameObject Prefab => _prefab;
 
     public void SetPrefab(GameObject prefab, string resourcePath)
     {
         _prefab = prefab;
-        ResourcePath = resourcePath ?? string.Empty;
+        _resourcePath = resourcePath;
     }
 }
 
@@ -629,7 +628,6 @@ public class EnemyDirector : MonoBehaviour
 
     /// <summary>The setups chosen for this level by AmountSetup.</summary>
     public List<EnemySetup> enemyList = new List<EnemySetup>();
-    public List<EnemyParent> enemiesSpawned = new List<EnemyParent>();
 
     private void Awake()
     {
@@ -640,7 +638,6 @@ public class EnemyDirector : MonoBehaviour
     private void Start()
     {
         enemyList.Clear();
-        enemiesSpawned.Clear();
     }
 
     /// <summary>Chooses this level's enemies: every enabled setup of the tier lists whose level condition holds.</summary>
@@ -676,7 +673,6 @@ public class EnemyDirector : MonoBehaviour
         if (parent == null)
             return null;
         parent.Spawn();
-        enemiesSpawned.Add(parent);
         return parent;
     }
 }

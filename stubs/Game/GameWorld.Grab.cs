@@ -1,17 +1,12 @@
 // Stand-in for a player's grab beam and health grab aimed at the mimic, as the game's frame does them.
-using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Reflection;
-using Photon.Voice;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 public static partial class GameWorld
 {
     /// <summary>
     /// A player's grab beam looks at the mimic and tries to grab it, as the game's frame does:
-    /// the ray check, the crosshair, the grab start and the enemy info text.
+    /// the ray check (which sets the crosshair), the grab start and the enemy info text.
     /// </summary>
     public static List<string> Grab(string name)
     {
@@ -24,9 +19,11 @@ public static partial class GameWorld
         ItemInfoUI.instance.shownMessage = "";
         grabber.rayTarget = target;
         grabber.RayCheck(false);
-        var lines = new List<string> { $"looking at: {(grabber.currentlyLookingAtPhysGrabObject != null ? grabber.currentlyLookingAtPhysGrabObject.name : "nothing")}" };
-        Aim.instance.SetState(Aim.State.Grabable);
-        lines.Add($"crosshair: {Aim.instance.currentState}");
+        var lines = new List<string>
+        {
+            $"looking at: {(grabber.currentlyLookingAtPhysGrabObject != null ? grabber.currentlyLookingAtPhysGrabObject.name : "nothing")}",
+            $"crosshair: {Aim.instance.currentState}",
+        };
         grabber.StartGrabbingPhysObject(target);
         lines.Add($"grab: {(grabber.grabbedPhysGrabObject == target ? "started" : "refused")}");
         ItemInfoUI.instance.ItemInfoText(Mimic.enemyName, true);
@@ -37,7 +34,7 @@ public static partial class GameWorld
         return lines;
     }
 
-    /// <summary>A player holds the mimic's health-grab point for the given seconds.</summary>
+    /// <summary>A player holds the mimic's health-grab point for the given seconds (a dead point refuses the grab).</summary>
     public static List<string> HealthGrab(string name, float seconds)
     {
         PlayerAvatar player = FindPlayer(name);
@@ -45,9 +42,10 @@ public static partial class GameWorld
         EnemyHealth health = Mimic != null ? Mimic.GetComponentInChildren<EnemyHealth>(true) : null;
         if (point == null || health == null) return new List<string> { "no health-grab point" };
         var lines = new List<string> { $"before: {name} {player.playerHealth.health}, mimic {Private<int>(health, "healthCurrent")}" };
-        point.playerGrabbing.Add(player.physGrabber);
+        point.GrabStarted(player.physGrabber);
+        if (!point.playerGrabbing.Contains(player.physGrabber)) lines.Add("grab refused (point is off)");
         Engine.Run(seconds);
-        point.playerGrabbing.Remove(player.physGrabber);
+        point.GrabEnded(player.physGrabber);
         lines.Add($"after {seconds:0.##} s: {name} {player.playerHealth.health}, mimic {Private<int>(health, "healthCurrent")}");
         return lines;
     }

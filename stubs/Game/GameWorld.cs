@@ -252,9 +252,13 @@ public static partial class GameWorld
         }
         Box<PhysGrabCart>(Child(Level.transform, "Cart", new Vector3(-5f, 0.5f, 4f)), new Vector3(1f, 1f, 1.5f));
         Transform door = Child(Level.transform, "Door", new Vector3(0f, 1f, 10f));
-        door.gameObject.AddComponent<HingeJoint>();
+        door.gameObject.layer = LayerMask.NameToLayer("PhysGrabObjectHinge");
+        door.gameObject.AddComponent<Rigidbody>().mass = 0.25f;
+        var doorJoint = door.gameObject.AddComponent<HingeJoint>();
+        doorJoint.axis = Vector3.up;
+        doorJoint.anchor = new Vector3(-0.6f, 0f, 0f);
         door.gameObject.AddComponent<PhysGrabObject>();
-        Box<PhysGrabHinge>(door, new Vector3(1.2f, 2f, 0.1f)).hingePoint = door;
+        Box<PhysGrabHinge>(door, new Vector3(1.2f, 2f, 0.1f)).hingePoint = Child(door, "Hinge", new Vector3(-0.6f, 0f, 0f));
         Transform hazard = Child(Level.transform, "Pit", new Vector3(10f, -1f, 0f));
         hazard.gameObject.AddComponent<DeathPitForce>();
         Box<HurtCollider>(hazard, new Vector3(3f, 1f, 3f)).deathPit = true;
@@ -332,8 +336,9 @@ public static partial class GameWorld
         EnemyParent parent = EnemyDirector.instance.SpawnEnemy(MimicPath, new Vector3(-3f, 0f, 3f));
         if (parent == null)
         {
-            // On a client the master's spawn arrives through the room instead.
-            parent = Object.FindObjectsOfType<EnemyParent>(true).FirstOrDefault(p => p.name.Contains("Mimic"));
+            // On a client the master's spawn arrives through the room (during a frame) instead.
+            Engine.Step(Time.deltaTime);
+            parent = Object.FindObjectsOfType<EnemyParent>(true).FirstOrDefault(p => p.name.Contains("Mimic") && p.GetComponentInChildren<PhotonView>(true)?.ViewID > 0);
             if (parent != null) parent.Spawn();
         }
         Mimic = parent;

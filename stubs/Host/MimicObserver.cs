@@ -1,4 +1,4 @@
-// The host's printout of what the mimic does as it happens: state changes and voice lines.
+// The host's printout of what the mimic does as it happens: state and activity changes and voice lines.
 using System;
 using UnityEngine;
 
@@ -7,6 +7,7 @@ namespace MimicHost
     public sealed class MimicObserver
     {
         private string _lastState;
+        private string _lastActivity;
         private bool _wasPlaying;
 
         public void Poll()
@@ -19,12 +20,26 @@ namespace MimicHost
                 Console.WriteLine($"[{Time.time,7:0.00}] mimic state: {_lastState ?? "-"} -> {state}");
                 _lastState = state;
             }
+            string activity = GameWorld.Private<object>(mimic, "_blendActivity")?.ToString();
+            if (state == "BlendWithPlayers" && activity != _lastActivity)
+            {
+                Console.WriteLine($"[{Time.time,7:0.00}] mimic activity: {activity}");
+                _lastActivity = activity;
+            }
             Component emitter = GameWorld.MimicComponent("MimicVoiceEmitter");
             AudioSource source = emitter != null ? emitter.GetComponent<AudioSource>() : null;
             bool playing = source != null && source.isPlaying;
             if (playing && !_wasPlaying)
             {
-                Console.WriteLine($"[{Time.time,7:0.00}] mimic voice line: {source.clip?.name} {source.clip?.length:0.00} s, pitch {source.pitch:0.00}");
+                // The emitter names its clips MimicVoice_ID, or MimicVoiceGlitch_ID for a glitched line.
+                string name = source.clip?.name ?? "";
+                bool glitch = name.Contains("Glitch");
+                int.TryParse(name.Substring(name.LastIndexOf('_') + 1), out int clipId);
+                Type managerType = Type.GetType("RepoMimicMod.Voice.VoiceSnippetManager, RepoMimicMod");
+                object manager = managerType?.GetProperty("Instance")?.GetValue(null);
+                object snippet = managerType?.GetMethod("GetSnippetById")?.Invoke(manager, new object[] { clipId });
+                string speaker = snippet?.GetType().GetProperty("SpeakerName")?.GetValue(snippet) as string ?? "?";
+                Console.WriteLine($"[{Time.time,7:0.00}] mimic voice line: {speaker}'s clip {clipId}, {source.clip?.length:0.00} s, pitch {source.pitch:0.00}{(glitch ? ", glitch" : "")}");
             }
             _wasPlaying = playing;
         }

@@ -55,6 +55,18 @@ namespace MimicHost
 
         private static float Number(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
+        /// <summary>In a room the other process plays the same room at the same time, so frames keep to the clock.</summary>
+        private static void RunInRealTime(float seconds)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            for (float t = 0f; t < seconds - 1e-5f; t += 1f / 60f)
+            {
+                Engine.Step(Math.Min(1f / 60f, seconds - t));
+                int ahead = (int)((t + 1f / 60f) * 1000f - clock.ElapsedMilliseconds);
+                if (ahead > 0) System.Threading.Thread.Sleep(ahead);
+            }
+        }
+
         private static void Run(string[] w, MimicObserver observer)
         {
             switch (w[0])
@@ -76,7 +88,8 @@ namespace MimicHost
                     Console.WriteLine($"{w[1]} {(w[0] == "tts" ? "tts" : "says")} {samples.Length / (float)rate:F2} s");
                     break;
                 case "wait":
-                    Engine.Run(Number(w[1]));
+                    if (Photon.Pun.PhotonNetwork.InRoom) RunInRealTime(Number(w[1]));
+                    else Engine.Run(Number(w[1]));
                     break;
                 case "grab":
                     foreach (string l in GameWorld.Grab(w[1])) Console.WriteLine(l);

@@ -1,6 +1,4 @@
-// Stand-in for Photon's ExitGames.Client.Photon types the mod touches: EventData, SendOptions, Hashtable.
-using System.Collections.Generic;
-
+// Stand-in for Photon's ExitGames.Client.Photon types the mod touches: EventData, SendOptions.
 namespace ExitGames.Client.Photon
 {
     /// <summary>An event as the receiver sees it: its code, its content and the sender's actor number.</summary>
@@ -18,7 +16,4 @@ namespace ExitGames.Client.Photon
         public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
         public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
     }
-
-    /// <summary>Photon's property table (room and player properties).</summary>
-    public class Hashtable : Dictionary<object, object> { }
 }

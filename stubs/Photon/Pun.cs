@@ -139,10 +139,6 @@ namespace Photon.Pun
             EnterRole(Role.Master, MasterActor);
             var thread = new Thread(() => AcceptLoop(listener)) { IsBackground = true, Name = "Photon loopback listener" };
             thread.Start();
-            ForTargets<IConnectionCallbacks>(t => t.OnConnected());
-            ForTargets<IConnectionCallbacks>(t => t.OnConnectedToMaster());
-            ForTargets<IMatchmakingCallbacks>(t => t.OnCreatedRoom());
-            ForTargets<IMatchmakingCallbacks>(t => t.OnJoinedRoom());
             return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
@@ -172,9 +168,6 @@ namespace Photon.Pun
             lock (Gate) _peer = link;
             EnterRole(Role.Client, ClientActor);
             StartReading(link);
-            ForTargets<IConnectionCallbacks>(t => t.OnConnected());
-            ForTargets<IConnectionCallbacks>(t => t.OnConnectedToMaster());
-            ForTargets<IMatchmakingCallbacks>(t => t.OnJoinedRoom());
         }
 
         /// <summary>Closes the link (and the listener) and raises OnLeftRoom on this process's targets; back to
@@ -274,10 +267,6 @@ namespace Photon.Pun
                     foreach (byte[] cached in RoomCache) link.Send(cached);
                 }
                 StartReading(link);
-                Inbox.Enqueue(() =>
-                {
-                    if (_peer == link) ForTargets<IInRoomCallbacks>(t => t.OnPlayerEnteredRoom(new Player(ClientActor, false)));
-                });
             }
         }
 
@@ -312,14 +301,9 @@ namespace Photon.Pun
                 _peer = null;
             }
             link.Close();
-            if (_role == Role.Master)
-            {
-                ForTargets<IInRoomCallbacks>(t => t.OnPlayerLeftRoom(new Player(ClientActor, false)));
-                return;
-            }
+            if (_role == Role.Master) return;
             CloseRoom();
             ForTargets<IMatchmakingCallbacks>(t => t.OnLeftRoom());
-            ForTargets<IConnectionCallbacks>(t => t.OnDisconnected(DisconnectCause.DisconnectByServerLogic));
         }
 
         private static void DeliverEvent(object[] content)
