@@ -59,10 +59,10 @@ namespace MimicHost
         private static void RunInRealTime(float seconds)
         {
             var clock = System.Diagnostics.Stopwatch.StartNew();
-            for (float t = 0f; t < seconds - 1e-5f; t += 1f / 60f)
+            for (float t = 0f; t < seconds - 1e-5f; t += Engine.FrameTime)
             {
-                Engine.Step(Math.Min(1f / 60f, seconds - t));
-                int ahead = (int)((t + 1f / 60f) * 1000f - clock.ElapsedMilliseconds);
+                Engine.Step(Math.Min(Engine.FrameTime, seconds - t));
+                int ahead = (int)((t + Engine.FrameTime) * 1000f - clock.ElapsedMilliseconds);
                 if (ahead > 0) System.Threading.Thread.Sleep(ahead);
             }
         }

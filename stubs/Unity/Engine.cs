@@ -53,8 +53,11 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Runs frames of at most 1/60 s until the given time has passed.</summary>
-        public static void Run(float seconds, float frame = 1f / 60f)
+        /// <summary>The frame time: 64 frames a second, which sum to whole seconds exactly.</summary>
+        public const float FrameTime = 1f / 64f;
+
+        /// <summary>Runs frames of at most FrameTime until the given time has passed.</summary>
+        public static void Run(float seconds, float frame = FrameTime)
         {
             for (float t = 0f; t < seconds - 1e-5f; t += frame) Step(Math.Min(frame, seconds - t));
         }
@@ -148,7 +151,7 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; } = 1f / 60f;
+        public static float deltaTime { get; internal set; } = Engine.FrameTime;
         public static float unscaledDeltaTime => deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
