@@ -89,11 +89,9 @@ namespace BepInEx
             public ManualLogSource(string sourceName) { SourceName = sourceName; }
             public void Log(LogLevel level, object data) => Sink($"[{level,-7}:{SourceName}] {data}");
             public void LogInfo(object data) => Log(LogLevel.Info, data);
-            public void LogMessage(object data) => Log(LogLevel.Message, data);
             public void LogWarning(object data) => Log(LogLevel.Warning, data);
             public void LogError(object data) => Log(LogLevel.Error, data);
             public void LogDebug(object data) => Log(LogLevel.Debug, data);
-            public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         }
     }
 

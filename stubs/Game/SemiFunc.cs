@@ -29,7 +29,6 @@ public static class SemiFunc
         return new List<PlayerAvatar>(UnityEngine.Object.FindObjectsByType<PlayerAvatar>(FindObjectsInactive.Include, FindObjectsSortMode.None));
     }
 
-    public static List<PlayerAvatar> PlayerGetList() => PlayerGetAll();
 
     public static PlayerAvatar PlayerAvatarLocal()
     {

@@ -32,7 +32,6 @@ namespace Photon.Pun
         /// <summary>The actor that owns the view; 0 for room and scene objects, which the master client controls.</summary>
         public int OwnerActorNr { get; set; }
 
-        public bool IsMine => OwnerActorNr == 0 ? PhotonNetwork.IsMasterClient : OwnerActorNr == PhotonNetwork.LocalPlayer.ActorNumber;
 
         public int ViewID
         {

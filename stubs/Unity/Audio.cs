@@ -124,8 +124,6 @@ namespace UnityEngine
             _fed.Clear();
         }
 
-        public void Pause() { if (_playing) _paused = true; }
-        public void UnPause() { _paused = false; }
 
         /// <summary>
         /// Host/game hook: streams samples into this source as a voice stream would (mono, any rate).

@@ -152,13 +152,9 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = Engine.FrameTime;
-        public static float unscaledDeltaTime => deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
         public static float realtimeSinceStartup => time;
-        public static float timeSinceLevelLoad => time;
-        public static float unscaledTime => time;
     }
 
     public static class Debug
@@ -168,14 +164,11 @@ namespace UnityEngine
         public static void LogWarning(object m) => Sink("[Unity:Warning] " + m);
         public static void LogError(object m) => Sink("[Unity:Error] " + m);
         public static void LogException(Exception e) => Sink("[Unity:Exception] " + e);
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float d = 0f) { }
-        public static void DrawRay(Vector3 a, Vector3 b, Color c, float d = 0f) { }
     }
 
     public static class Application
     {
         public static bool isPlaying => true;
         public static string version => "stand-in";
-        public static string persistentDataPath => System.IO.Path.GetTempPath();
     }
 }

@@ -64,7 +64,6 @@ namespace UnityEngine
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
-        public static float Magnitude(Vector3 v) => v.magnitude;
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
         public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
@@ -76,8 +75,6 @@ namespace UnityEngine
             return m <= maxDelta || m < 1e-6f ? target : current + d / m * maxDelta;
         }
         public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
-        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) { float s = n.sqrMagnitude; return s < 1e-10f ? v : v - n * (Dot(v, n) / s); }
-        public static Vector3 Project(Vector3 v, Vector3 n) { float s = n.sqrMagnitude; return s < 1e-10f ? zero : n * (Dot(v, n) / s); }
         public static float Angle(Vector3 a, Vector3 b)
         {
             float d = Mathf.Sqrt(a.sqrMagnitude * b.sqrMagnitude);
@@ -90,7 +87,6 @@ namespace UnityEngine
         }
         public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
-        public static Vector3 Reflect(Vector3 d, Vector3 n) => d - 2f * Dot(d, n) * n;
         public override bool Equals(object o) => o is Vector3 v && this == v;
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
@@ -179,13 +175,6 @@ namespace UnityEngine
             return Euler(pitch, yaw, 0f);
         }
 
-        public static Quaternion FromToRotation(Vector3 from, Vector3 to)
-        {
-            Vector3 axis = Vector3.Cross(from, to);
-            float angle = Vector3.Angle(from, to);
-            if (axis.sqrMagnitude < 1e-10f) axis = Mathf.Abs(from.x) < 0.9f ? Vector3.Cross(from, Vector3.right) : Vector3.Cross(from, Vector3.up);
-            return angle < 1e-4f ? identity : AngleAxis(angle, axis);
-        }
 
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
 
@@ -207,11 +196,6 @@ namespace UnityEngine
             return new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t).normalized;
         }
 
-        public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegrees)
-        {
-            float angle = Angle(from, to);
-            return angle < 1e-4f ? to : SlerpUnclamped(from, to, Mathf.Min(1f, maxDegrees / angle));
-        }
 
         public static float Angle(Quaternion a, Quaternion b) => Mathf.Acos(Mathf.Min(Mathf.Abs(Dot(a, b)), 1f)) * 2f * Mathf.Rad2Deg;
 
@@ -225,7 +209,6 @@ namespace UnityEngine
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
         public const float Epsilon = 1.401298E-45f;
-        public const float Infinity = float.PositiveInfinity;
         public static float Abs(float v) => Math.Abs(v);
         public static int Abs(int v) => Math.Abs(v);
         public static float Sqrt(float v) => (float)Math.Sqrt(v);
@@ -254,28 +237,12 @@ namespace UnityEngine
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-        public static float InverseLerp(float a, float b, float v) => Math.Abs(a - b) < 1e-10f ? 0f : Clamp01((v - a) / (b - a));
         public static float MoveTowards(float c, float t, float d) => Math.Abs(t - c) <= d ? t : c + Math.Sign(t - c) * d;
-        public static float SmoothStep(float a, float b, float t) { t = Clamp01(t); t = t * t * (3f - 2f * t); return a + (b - a) * t; }
         public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
-        public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Math.Abs(t - length); }
         public static float DeltaAngle(float a, float b) { float d = Repeat(b - a, 360f); return d > 180f ? d - 360f : d; }
-        public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
-        public static float MoveTowardsAngle(float c, float t, float d) => MoveTowards(c, c + DeltaAngle(c, t), d);
         public static float Floor(float v) => (float)Math.Floor(v);
-        public static float Ceil(float v) => (float)Math.Ceiling(v);
         public static float Round(float v) => (float)Math.Round(v);
-        public static int FloorToInt(float v) => (int)Math.Floor(v);
-        public static int CeilToInt(float v) => (int)Math.Ceiling(v);
         public static int RoundToInt(float v) => (int)Math.Round(v);
-        public static bool Approximately(float a, float b) => Math.Abs(a - b) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), 1e-6f);
-        public static float SmoothDamp(float current, float target, ref float velocity, float smoothTime)
-        {
-            float t = Clamp01(Time.deltaTime / Math.Max(0.0001f, smoothTime));
-            float next = Lerp(current, target, t);
-            velocity = Time.deltaTime > 0f ? (next - current) / Time.deltaTime : 0f;
-            return next;
-        }
 
         // Smooth value noise in [0, 1].
         public static float PerlinNoise(float x, float y)
@@ -295,8 +262,6 @@ namespace UnityEngine
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new Color(1f, 1f, 1f);
-        public static Color black => new Color(0f, 0f, 0f);
-        public static Color red => new Color(1f, 0f, 0f);
         public static Color green => new Color(0f, 1f, 0f);
         public static Color clear => new Color(0f, 0f, 0f, 0f);
         public static Color Lerp(Color x, Color y, float t)
@@ -314,7 +279,6 @@ namespace UnityEngine
     public static class Random
     {
         private static System.Random _rng = new System.Random(12345);
-        public static void InitState(int seed) { _rng = new System.Random(seed); }
         public static float value => (float)_rng.NextDouble();
         public static float Range(float min, float max) => min + (float)_rng.NextDouble() * (max - min);
         public static int Range(int min, int max) => max <= min ? min : _rng.Next(min, max);
@@ -329,18 +293,5 @@ namespace UnityEngine
                 }
             }
         }
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                while (true)
-                {
-                    Vector2 v = new Vector2(Range(-1f, 1f), Range(-1f, 1f));
-                    if (v.sqrMagnitude <= 1f) return v;
-                }
-            }
-        }
-        public static Vector3 onUnitSphere => insideUnitSphere.normalized;
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 }

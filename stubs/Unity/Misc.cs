@@ -97,11 +97,9 @@ namespace UnityEngine.AI
         public bool updateRotation { get; set; } = true;
         public bool isStopped { get; set; }
         public bool hasPath { get; private set; }
-        public bool pathPending => false;
         public bool isOnNavMesh => isActiveAndEnabled;
         public Vector3 velocity { get; set; }
         public Vector3 steeringTarget => hasPath ? _destination : transform.position;
-        public float remainingDistance => hasPath ? Vector3.Distance(transform.position, _destination) : 0f;
 
         public Vector3 destination
         {

@@ -124,8 +124,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { Seconds = seconds; }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public sealed class WaitUntil : CustomYieldInstruction
     {
@@ -145,7 +143,6 @@ namespace UnityEngine
     {
         internal bool awoken, started, enabledCalled;
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
-        public bool useGUILayout { get; set; }
 
         internal void ActiveChanged(bool wasActive)
         {
@@ -175,9 +172,7 @@ namespace UnityEngine
         public void StopCoroutine(IEnumerator routine) { foreach (var co in coroutines.ToArray()) if (co.Stack.Contains(routine)) StopCoroutine(co); }
         public void StopAllCoroutines() { foreach (var co in coroutines.ToArray()) StopCoroutine(co); }
         public void Invoke(string method, float delay) => StartCoroutine(InvokeLater(method, delay));
-        public void CancelInvoke() { }
         private IEnumerator InvokeLater(string method, float delay) { yield return new WaitForSeconds(delay); Engine.Message(this, method); }
-        public static void print(object message) => Debug.Log(message);
     }
 
     public sealed class GameObject : Object
@@ -187,8 +182,6 @@ namespace UnityEngine
         public Transform transform { get; }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
-        public Scene scene => default;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] types)
@@ -274,14 +267,6 @@ namespace UnityEngine
         }
 
         public static GameObject Find(string name) => Engine.AllGameObjects.FirstOrDefault(g => g && g.activeInHierarchy && g.name == name);
-        public static GameObject FindWithTag(string tag) => Engine.AllGameObjects.FirstOrDefault(g => g && g.activeInHierarchy && g.tag == tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.AllGameObjects.Where(g => g && g.activeInHierarchy && g.tag == tag).ToArray();
-    }
-
-    public struct Scene
-    {
-        public string name => "Level";
-        public bool IsValid() => true;
     }
 
     public class Transform : Component, IEnumerable
@@ -291,7 +276,6 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
-        public bool hasChanged { get; set; }
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t._parent != null) t = t._parent; return t; } }
@@ -299,8 +283,6 @@ namespace UnityEngine
         public Transform GetChild(int i) => children[i];
         public int GetSiblingIndex() => _parent == null ? 0 : _parent.children.IndexOf(this);
         public void SetSiblingIndex(int i) { if (_parent == null) return; _parent.children.Remove(this); _parent.children.Insert(Math.Min(i, _parent.children.Count), this); }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -338,13 +320,11 @@ namespace UnityEngine
         }
 
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
         public Vector3 InverseTransformPoint(Vector3 p)
         {
@@ -353,7 +333,6 @@ namespace UnityEngine
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
         public void Translate(Vector3 d) => position += rotation * d;
         public void Translate(Vector3 d, Space space) => position += space == Space.World ? d : rotation * d;
         public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
@@ -373,7 +352,6 @@ namespace UnityEngine
         }
 
         public bool IsChildOf(Transform other) { for (Transform t = this; t != null; t = t._parent) if (t == other) return true; return false; }
-        public void DetachChildren() { foreach (var c in children.ToList()) c.SetParent(null); }
 
         internal IEnumerable<Transform> Subtree()
         {
@@ -384,11 +362,8 @@ namespace UnityEngine
 
     public sealed class RectTransform : Transform
     {
-        public Vector2 sizeDelta { get; set; }
         public Vector2 anchoredPosition { get; set; }
         public Vector2 pivot { get; set; }
-        public Vector2 anchorMin { get; set; }
-        public Vector2 anchorMax { get; set; }
     }
 
     /// <summary>Clones a GameObject hierarchy and points references inside it at the clones.</summary>

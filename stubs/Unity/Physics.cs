@@ -189,7 +189,6 @@ namespace UnityEngine
             else { Ignored.Remove((a, b)); Ignored.Remove((b, a)); }
         }
 
-        public static bool GetIgnoreCollision(Collider a, Collider b) => Ignored.Contains((a, b));
     }
 
     /// <summary>

@@ -92,7 +92,6 @@ namespace UnityEngine
     }
 
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { }
 
     public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
 
