@@ -14,6 +14,8 @@ namespace RepoMimicMod.Tests
             string dir = TestWorld.Start();
 
             Assert.Contains(TestWorld.Log, l => l.Contains("Mimic 1.0.0 loaded."));
+            // Every reflected game field resolves, so the start reports none missing.
+            Assert.DoesNotContain(TestWorld.Log, l => l.Contains("[RepoReflection] Missing"));
             string cfg = File.ReadAllText(TestWorld.ConfigPath(dir));
             foreach (FieldInfo entry in typeof(MimicConfig).GetFields(BindingFlags.Public | BindingFlags.Static))
                 Assert.Contains($"\n{entry.Name} = ", cfg);

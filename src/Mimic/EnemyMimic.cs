@@ -423,7 +423,7 @@ namespace RepoMimicMod.Mimic
 
         /// <summary>
         /// Plays one voice line locally and asks MimicNetworkSync to play the same one elsewhere.
-        /// The snippet is looked up by the disguise id with allowForeign set to true, unlike the
+        /// The snippet is looked up by the disguise id with allowFallback set to true, unlike the
         /// stricter lookup in SelectAndApplyDisguise. Nothing plays when no emitter exists or the
         /// lookup returns null.
         /// </summary>
