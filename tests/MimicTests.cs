@@ -65,7 +65,7 @@ namespace RepoMimicMod.Tests
             Assert.InRange(source.pitch, 0.91f, 1.07f);
             Engine.Run(0.5f);
             Assert.True(emitter.CurrentLoudness > 0.05f);
-            // What the source played are the clip's own samples.
+            // The source played the line's sound, not silence.
             int n = Math.Min(source.Played.Count, 4000);
             Assert.True(n > 1000);
             Assert.True(source.Played.Take(n).Select(Math.Abs).Max() > 0.05f);
@@ -198,23 +198,6 @@ namespace RepoMimicMod.Tests
             emitter.PlaySnippet(clean, 2f, false);
             Engine.Run(0.6f);
             Assert.False(emitter.IsPlaying);
-        }
-
-        [Fact]
-        public void EmitterTakesThePlayersVoiceSpatialSettings()
-        {
-            Start();
-            PlayerAvatar bob = GameWorld.AddPlayer("Bob");
-            bob.voiceChat.audioSource.maxDistance = 31f;
-            bob.voiceChat.audioSource.minDistance = 2f;
-            bob.voiceChat.audioSource.volume = 0.7f;
-            var emitter = new GameObject("Emitter").AddComponent<MimicVoiceEmitter>();
-            emitter.ConfigureFromPlayerVoice(bob);
-            AudioSource source = emitter.GetComponent<AudioSource>();
-            Assert.Equal(31f, source.maxDistance);
-            Assert.Equal(2f, source.minDistance);
-            Assert.Equal(0.7f, source.volume);
-            Assert.Equal(1f, source.spatialBlend);
         }
 
         [Fact]

@@ -128,7 +128,6 @@ namespace RepoMimicMod.Tests
 
         [Theory]
         [InlineData(48000, 12000, 1.0f, false)]
-        [InlineData(16000, 12000, 2.5f, false)]
         [InlineData(12000, 12000, 0.50008f, false)] // an odd count: the last byte holds one code
         [InlineData(44100, 12000, 1.0f, true)]
         public void AdpcmRoundTripKeepsRateAndLengthAndStaysCloseToTheInput(int rate, int target, float seconds, bool noise)

@@ -182,13 +182,12 @@ namespace RepoMimicMod.Tests
         [Fact]
         public void RepoLibRegistrationIsSkippedWhenNotLoadedAndDoneOnceWhenLoaded()
         {
-            if (!AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "REPOLib"))
-            {
-                TestWorld.Start();
-                GameWorld.BuildLevel();
-                Assert.NotNull(MimicPrefabFactory.MimicTemplate);
-                Assert.DoesNotContain(TestWorld.Log, l => l.Contains("REPOLib"));
-            }
+            // Only this test loads REPOLib, which stays loaded in the process once it is.
+            Assert.DoesNotContain(AppDomain.CurrentDomain.GetAssemblies(), a => a.GetName().Name == "REPOLib");
+            TestWorld.Start();
+            GameWorld.BuildLevel();
+            Assert.NotNull(MimicPrefabFactory.MimicTemplate);
+            Assert.DoesNotContain(TestWorld.Log, l => l.Contains("REPOLib"));
             RepoLibLoaded();
         }
 

@@ -1,7 +1,11 @@
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Collections.Generic;
 using HarmonyLib;
+using Photon.Pun;
+using RepoMimicMod.Network;
+using RepoMimicMod.Voice;
 using Xunit;
 
 namespace RepoMimicMod.Tests
@@ -36,6 +40,17 @@ namespace RepoMimicMod.Tests
                 }
             }
             Assert.Equal(10, targets);
+
+            // The network callback is registered with Photon.
+            var callbacks = (List<object>)typeof(PhotonNetwork).GetField("Targets", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.Contains(MimicNetworkSync.Instance, callbacks);
+
+            // Captured voice becomes a clip on the next frame.
+            VoiceSnippetManager.Instance.GetOrCreateBuffer("7656", "Ann").PushMonoFloat(
+                TestWorld.Concat(TestWorld.Voiced(1.2f, 48000), TestWorld.Silence(1f, 48000)), 48000);
+            Assert.Equal(0, VoiceSnippetManager.Instance.TotalSnippetCount);
+            UnityEngine.Engine.Step(UnityEngine.Engine.FrameTime);
+            Assert.Equal(1, VoiceSnippetManager.Instance.TotalSnippetCount);
 
             TestWorld.SetConfig(dir, "Enabled", "false");
             TestWorld.SetConfig(dir, "MaxSnippetsPerPlayer", "5");

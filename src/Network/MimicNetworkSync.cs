@@ -63,6 +63,13 @@ namespace RepoMimicMod.Network
             VoiceSnippetManager.Instance.ClearAll();
         }
 
+        public void OnFriendListUpdate(List<FriendInfo> friendList) { }
+        public void OnCreatedRoom() { }
+        public void OnCreateRoomFailed(short returnCode, string message) { }
+        public void OnJoinedRoom() { }
+        public void OnJoinRoomFailed(short returnCode, string message) { }
+        public void OnJoinRandomFailed(short returnCode, string message) { }
+
         public void BroadcastState(int mimicViewId, byte aiState, string disguiseSteamId, int disguisePlayerViewId, byte postureFlags, Vector3 lookTarget)
         {
             if (!SemiFunc.IsMultiplayer() || mimicViewId <= 0) return;

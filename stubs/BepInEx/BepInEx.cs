@@ -22,13 +22,6 @@ namespace BepInEx
         public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class BepInDependency : Attribute
-    {
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { }
-    }
-
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
         protected BaseUnityPlugin()
@@ -107,31 +100,7 @@ namespace BepInEx
         public sealed class ConfigDescription
         {
             public string Description { get; }
-            public AcceptableValueBase AcceptableValues { get; }
-            public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
-            {
-                Description = description;
-                AcceptableValues = acceptableValues;
-            }
-        }
-
-        public abstract class AcceptableValueBase
-        {
-            public abstract object Clamp(object value);
-            public abstract string ToDescriptionString();
-        }
-
-        public sealed class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
-        {
-            public T MinValue { get; }
-            public T MaxValue { get; }
-            public AcceptableValueRange(T min, T max) { MinValue = min; MaxValue = max; }
-            public override object Clamp(object value)
-            {
-                var v = (T)value;
-                return v.CompareTo(MinValue) < 0 ? MinValue : v.CompareTo(MaxValue) > 0 ? MaxValue : v;
-            }
-            public override string ToDescriptionString() => $"# Acceptable value range: From {MinValue} to {MaxValue}";
+            public ConfigDescription(string description) { Description = description; }
         }
 
         public abstract class ConfigEntryBase
@@ -167,9 +136,8 @@ namespace BepInEx
                 get => _value;
                 set
                 {
-                    object v = Description?.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
-                    if (Equals(_value, v)) return;
-                    _value = (T)v;
+                    if (Equals(_value, value)) return;
+                    _value = value;
                     SettingChanged?.Invoke(this, EventArgs.Empty);
                 }
             }
@@ -238,7 +206,6 @@ namespace BepInEx
                         if (!string.IsNullOrEmpty(e.Description?.Description)) w.WriteLine("## " + e.Description.Description.Replace("\n", "\n## "));
                         w.WriteLine($"# Setting type: {e.SettingType.Name}");
                         w.WriteLine($"# Default value: {Convert.ToString(e.DefaultValue, CultureInfo.InvariantCulture)}");
-                        if (e.Description?.AcceptableValues != null) w.WriteLine(e.Description.AcceptableValues.ToDescriptionString());
                         w.WriteLine($"{e.Definition.Key} = {e.Serialized()}");
                         w.WriteLine();
                     }

@@ -441,17 +441,6 @@ public class EnemyHealth : MonoBehaviour
             Death(_hurtDirection);
     }
 
-    /// <summary>A physics object hit the enemy hard enough to hurt it.</summary>
-    public void ObjectHurt(PhysGrabObject physGrabObject, int damage)
-    {
-        if (dead || !objectHurt)
-            return;
-        onObjectHurtPhysObject = physGrabObject;
-        Vector3 direction = physGrabObject != null ? transform.position - physGrabObject.transform.position : Vector3.zero;
-        Hurt(Mathf.RoundToInt(damage * objectHurtMultiplier), direction);
-        onObjectHurt?.Invoke();
-    }
-
     public void Heal(int healAmount)
     {
         if (dead || healAmount <= 0)
@@ -540,23 +529,6 @@ public class EnemyRigidbody : MonoBehaviour
     public void DisableFollowRotation(float time, float resetSpeed)
     {
         disableFollowRotationTimer = Mathf.Max(disableFollowRotationTimer, time);
-    }
-
-    /// <summary>A physics object touched the body; one a player holds fires onTouchPlayerGrabbedObject.</summary>
-    public void TouchPhysObject(PhysGrabObject physGrabObject, Vector3 position)
-    {
-        if (physGrabObject == null)
-            return;
-        if (physGrabObject.grabbed)
-        {
-            onTouchGrabbedPhysObject = physGrabObject;
-            onTouchGrabbedPosition = position;
-            onTouchPlayerGrabbedObject?.Invoke();
-        }
-        else
-        {
-            onTouchPhysObject?.Invoke();
-        }
     }
 
     /// <summary>A player's over-charged grab beam throws the enemy off: it is released and stunned briefly.</summary>

@@ -96,10 +96,6 @@ public class PlayerHealth : MonoBehaviour
         health = Mathf.Max(0, health - Mathf.Max(0, damage));
     }
 
-    public void Heal(int healAmount, bool effect = true)
-    {
-        health = Mathf.Min(maxHealth, health + Mathf.Max(0, healAmount));
-    }
 }
 
 /// <summary>The point on a player that others grab to take health from them.</summary>

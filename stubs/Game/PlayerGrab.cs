@@ -112,7 +112,6 @@ public class ItemInfoUI : MonoBehaviour
     public static ItemInfoUI instance;
 
     public string shownMessage = "";
-    public bool shownEnemy;
 
     private void Awake()
     {
@@ -123,6 +122,5 @@ public class ItemInfoUI : MonoBehaviour
     public void ItemInfoText(string message, bool enemy = false)
     {
         shownMessage = message;
-        shownEnemy = enemy;
     }
 }

@@ -94,10 +94,6 @@ public class SpringQuaternion
     public float maxAngleZ;
     public bool bounce;
 
-    // Spring state kept between steps.
-    public bool setup;
-    public Quaternion lastRotation = Quaternion.identity;
-    public Vector3 springVelocity;
 }
 
 /// <summary>The flashlight a player carries: its parts and the light's base intensity.</summary>

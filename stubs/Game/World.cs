@@ -46,12 +46,6 @@ public class PhysGrabObject : MonoBehaviour
         grabbed = true;
     }
 
-    public void GrabEnded(PhysGrabber player)
-    {
-        playerGrabbing.Remove(player);
-        grabbed = playerGrabbing.Count > 0;
-    }
-
     public void ReleaseAll()
     {
         playerGrabbing.Clear();
@@ -231,11 +225,6 @@ public class MultiplayerPool : IPunPrefabPool
         if (go != null)
             go.transform.SetPositionAndRotation(position, rotation);
         return go;
-    }
-
-    public void Destroy(GameObject gameObject)
-    {
-        Object.Destroy(gameObject);
     }
 }
 

@@ -14,11 +14,10 @@ namespace Photon.Pun
 {
     public enum ViewSynchronization { Off, ReliableDeltaCompressed, Unreliable, UnreliableOnChange }
 
-    /// <summary>Makes and removes the objects PhotonNetwork instantiates (the game installs its own pool).</summary>
+    /// <summary>Makes the objects PhotonNetwork instantiates (the game installs its own pool).</summary>
     public interface IPunPrefabPool
     {
         GameObject Instantiate(string prefabId, Vector3 position, Quaternion rotation);
-        void Destroy(GameObject gameObject);
     }
 
     public class PhotonView : MonoBehaviour, ICloneAware
@@ -80,7 +79,7 @@ namespace Photon.Pun
         public static bool InRoom => _role != Role.None;
         /// <summary>True for the room's master and when there is no room (singleplayer).</summary>
         public static bool IsMasterClient => _role != Role.Client;
-        public static Player LocalPlayer { get; } = new Player(MasterActor, true);
+        public static Player LocalPlayer { get; } = new Player(MasterActor);
         public static IPunPrefabPool PrefabPool { get; set; }
 
         public static void AddCallbackTarget(object target)
@@ -119,12 +118,6 @@ namespace Photon.Pun
                 return null;
             }
             return InstantiateOwned(prefabName, position, rotation, 0);
-        }
-
-        /// <summary>As InstantiateRoomObject, owned by the local player.</summary>
-        public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
-        {
-            return InstantiateOwned(prefabName, position, rotation, LocalPlayer.ActorNumber);
         }
 
         /// <summary>Opens a room on 127.0.0.1:port (0 picks a free port) with this process as master (actor 1) and

@@ -1,4 +1,5 @@
 // Stand-in for Photon Realtime: players, event options and the callback interfaces PhotonNetwork raises.
+using System.Collections.Generic;
 using ExitGames.Client.Photon;
 
 namespace Photon.Realtime
@@ -7,12 +8,10 @@ namespace Photon.Realtime
     public class Player
     {
         public int ActorNumber { get; internal set; }
-        public bool IsLocal { get; }
 
-        internal Player(int actorNumber, bool isLocal)
+        internal Player(int actorNumber)
         {
             ActorNumber = actorNumber;
-            IsLocal = isLocal;
         }
     }
 
@@ -29,9 +28,18 @@ namespace Photon.Realtime
         void OnEvent(EventData photonEvent);
     }
 
+    /// <summary>A friend's online state, as the matchmaking callbacks name it.</summary>
+    public class FriendInfo { }
+
     /// <summary>Room callbacks; the loopback room raises only the one for leaving it.</summary>
     public interface IMatchmakingCallbacks
     {
+        void OnFriendListUpdate(List<FriendInfo> friendList);
+        void OnCreatedRoom();
+        void OnCreateRoomFailed(short returnCode, string message);
+        void OnJoinedRoom();
+        void OnJoinRoomFailed(short returnCode, string message);
+        void OnJoinRandomFailed(short returnCode, string message);
         void OnLeftRoom();
     }
 }

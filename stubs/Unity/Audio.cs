@@ -77,27 +77,18 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
         public float dopplerLevel { get; set; } = 1f;
-        public int priority { get; set; } = 128;
 
-        /// <summary>Everything this source played (mono, after the filters and volume, at PlayedSampleRate). Gaps where nothing played are left out.</summary>
+        /// <summary>Everything this source played (mono, after the filters and volume, at AudioSettings.outputSampleRate). Gaps where nothing played are left out.</summary>
         public List<float> Played { get; private set; } = new List<float>();
-        public int PlayedSampleRate => AudioSettings.outputSampleRate;
 
         /// <summary>Playing its clip, or streaming samples given with Feed.</summary>
         public bool isPlaying => _playing && !_paused;
-
-        public float time
-        {
-            get => clip != null && clip.frequency > 0 ? (float)(_position / clip.frequency) : 0f;
-            set => _position = clip != null ? Math.Max(0.0, value * (double)clip.frequency) : 0.0;
-        }
 
         public int timeSamples { get => (int)_position; set => _position = Math.Max(0, value); }
 
@@ -193,7 +184,7 @@ namespace UnityEngine
             }
 
             RunFilters(data);
-            float gain = mute ? 0f : volume;
+            float gain = volume;
             for (int i = 0; i < n; i++) data[i] *= gain;
             if (sounded) Played.AddRange(data);
 

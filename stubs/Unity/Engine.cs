@@ -1,4 +1,4 @@
-// Stand-in for Unity's player loop, Time, Debug and Application. Engine.Step(dt) is one frame:
+// Stand-in for Unity's player loop, Time and Debug. Engine.Step(dt) is one frame:
 // rigidbodies, Start, Update, nav agents, coroutines, LateUpdate, audio, then the destroys asked for during the frame.
 using System;
 using System.Collections;
@@ -91,7 +91,6 @@ namespace UnityEngine
                 switch (co.Wait)
                 {
                     case WaitForSeconds w when Time.time < w.Until: return;
-                    case CustomYieldInstruction c when c.keepWaiting: return;
                     case Coroutine inner when !inner.Done: return;
                 }
                 bool fresh = co.Wait != null;
@@ -109,7 +108,6 @@ namespace UnityEngine
                     case IEnumerator nested: co.Stack.Push(nested); continue;
                     case WaitForSeconds w: w.Until = Time.time + w.Seconds; co.Wait = w; return;
                     case Coroutine inner: co.Wait = inner; if (inner.Done) continue; return;
-                    case CustomYieldInstruction c: co.Wait = c; if (!c.keepWaiting) return; return;
                     default: return;
                 }
             }
@@ -160,15 +158,8 @@ namespace UnityEngine
     public static class Debug
     {
         public static Action<string> Sink = Console.WriteLine;
-        public static void Log(object m) => Sink("[Unity] " + m);
         public static void LogWarning(object m) => Sink("[Unity:Warning] " + m);
         public static void LogError(object m) => Sink("[Unity:Error] " + m);
         public static void LogException(Exception e) => Sink("[Unity:Exception] " + e);
-    }
-
-    public static class Application
-    {
-        public static bool isPlaying => true;
-        public static string version => "stand-in";
     }
 }

@@ -15,7 +15,6 @@ namespace UnityEngine
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
 
     /// <summary>Runtime listeners; like Unity, a cloned event does not keep the runtime listeners of its original.</summary>
     [Serializable]
@@ -30,24 +29,9 @@ namespace UnityEngine.Events
         private List<UnityAction> _calls = new List<UnityAction>();
 
         public void AddListener(UnityAction call) { if (call != null) _calls.Add(call); }
-        public void RemoveListener(UnityAction call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
         public void Invoke() { foreach (var c in _calls.ToList()) c(); }
 
         internal override UnityEventBase CloneWithoutRuntimeListeners() => new UnityEvent();
-    }
-
-    [Serializable]
-    public class UnityEvent<T0> : UnityEventBase
-    {
-        private List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
-
-        public void AddListener(UnityAction<T0> call) { if (call != null) _calls.Add(call); }
-        public void RemoveListener(UnityAction<T0> call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
-        public void Invoke(T0 arg0) { foreach (var c in _calls.ToList()) c(arg0); }
-
-        internal override UnityEventBase CloneWithoutRuntimeListeners() => (UnityEventBase)Activator.CreateInstance(GetType());
     }
 }
 
@@ -100,12 +84,6 @@ namespace UnityEngine.AI
         public bool isOnNavMesh => isActiveAndEnabled;
         public Vector3 velocity { get; set; }
         public Vector3 steeringTarget => hasPath ? _destination : transform.position;
-
-        public Vector3 destination
-        {
-            get => hasPath ? _destination : transform.position;
-            set => SetDestination(value);
-        }
 
         public bool SetDestination(Vector3 target)
         {

@@ -9,10 +9,8 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSave = 52, HideAndDontSave = 61 }
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
-    public enum Space { World, Self }
     public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public class Object
@@ -21,7 +19,6 @@ namespace UnityEngine
         private readonly int _id = _nextId++;
         internal bool destroyed;
         public string name { get; set; } = "";
-        public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => _id;
 
@@ -62,9 +59,6 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
             FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None);
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     }
 
     public class Component : Object
@@ -72,12 +66,9 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject?.transform;
         public new string name { get => gameObject != null ? gameObject.name : base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public bool CompareTag(string t) => gameObject.CompareTag(t);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type t) => gameObject.GetComponent(t);
-        public bool TryGetComponent<T>(out T c) => gameObject.TryGetComponent(out c);
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
@@ -85,8 +76,6 @@ namespace UnityEngine
         public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => gameObject.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>() => gameObject.GetComponentsInParent<T>();
-        public void SendMessage(string method, SendMessageOptions options = SendMessageOptions.RequireReceiver) => gameObject.SendMessage(method, options);
     }
 
     public class Behaviour : Component
@@ -115,7 +104,6 @@ namespace UnityEngine
     }
 
     public class YieldInstruction { }
-    public class CustomYieldInstruction : YieldInstruction { public virtual bool keepWaiting => false; }
 
     public sealed class WaitForSeconds : YieldInstruction
     {
@@ -124,20 +112,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { Seconds = seconds; }
     }
 
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => !_predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-        public WaitWhile(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => _predicate();
-    }
 
     public class MonoBehaviour : Behaviour
     {
@@ -169,10 +143,7 @@ namespace UnityEngine
         }
 
         public void StopCoroutine(Coroutine co) { if (co != null) { co.Done = true; coroutines.Remove(co); } }
-        public void StopCoroutine(IEnumerator routine) { foreach (var co in coroutines.ToArray()) if (co.Stack.Contains(routine)) StopCoroutine(co); }
         public void StopAllCoroutines() { foreach (var co in coroutines.ToArray()) StopCoroutine(co); }
-        public void Invoke(string method, float delay) => StartCoroutine(InvokeLater(method, delay));
-        private IEnumerator InvokeLater(string method, float delay) { yield return new WaitForSeconds(delay); Engine.Message(this, method); }
     }
 
     public sealed class GameObject : Object
@@ -203,7 +174,6 @@ namespace UnityEngine
             Engine.AllGameObjects.Add(this);
         }
 
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -266,10 +236,9 @@ namespace UnityEngine
             foreach (var mb in components.OfType<MonoBehaviour>().ToList()) Engine.Message(mb, method);
         }
 
-        public static GameObject Find(string name) => Engine.AllGameObjects.FirstOrDefault(g => g && g.activeInHierarchy && g.name == name);
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         private Transform _parent;
         internal readonly List<Transform> children = new List<Transform>();
@@ -282,8 +251,6 @@ namespace UnityEngine
         public int childCount => children.Count;
         public Transform GetChild(int i) => children[i];
         public int GetSiblingIndex() => _parent == null ? 0 : _parent.children.IndexOf(this);
-        public void SetSiblingIndex(int i) { if (_parent == null) return; _parent.children.Remove(this); _parent.children.Insert(Math.Min(i, _parent.children.Count), this); }
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -319,9 +286,7 @@ namespace UnityEngine
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
@@ -333,12 +298,6 @@ namespace UnityEngine
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public void Translate(Vector3 d) => position += rotation * d;
-        public void Translate(Vector3 d, Space space) => position += space == Space.World ? d : rotation * d;
-        public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void LookAt(Vector3 target) { Vector3 d = target - position; if (d.sqrMagnitude > 1e-10f) rotation = Quaternion.LookRotation(d); }
-        public void LookAt(Transform target) => LookAt(target.position);
 
         public Transform Find(string path)
         {
@@ -363,7 +322,6 @@ namespace UnityEngine
     public sealed class RectTransform : Transform
     {
         public Vector2 anchoredPosition { get; set; }
-        public Vector2 pivot { get; set; }
     }
 
     /// <summary>Clones a GameObject hierarchy and points references inside it at the clones.</summary>
@@ -403,7 +361,7 @@ namespace UnityEngine
             Transform tr = (Transform)src.transform.CloneShallow();
             typeof(Transform).GetField("children", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(tr, new List<Transform>());
             typeof(Transform).GetField("_parent", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(tr, null);
-            var dst = new GameObject(src.name, tr) { layer = src.layer, tag = src.tag, hideFlags = src.hideFlags };
+            var dst = new GameObject(src.name, tr) { layer = src.layer, tag = src.tag };
             typeof(GameObject).GetField("_activeSelf", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dst, src.activeSelf);
             map[src] = dst;
             map[src.transform] = tr;

@@ -14,8 +14,6 @@ namespace UnityEngine
         public Vector3 size { get; set; }
         public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
         public Vector3 extents => size * 0.5f;
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
     }
 
     /// <summary>Layer names and masks. The table is fixed: Unity's built-in layers plus the game's.</summary>
@@ -128,7 +126,6 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public static class Physics
@@ -202,7 +199,6 @@ namespace UnityEngine
         internal const float ContactDamping = 3f;
 
         public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
         public bool isKinematic { get; set; }

@@ -47,7 +47,6 @@ namespace UnityEngine
             _colors = new Dictionary<int, Color>(source._colors);
         }
 
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 
         public void SetColor(int id, Color c) => _colors[id] = c;
         public void SetColor(string name, Color c) => SetColor(Shader.PropertyToID(name), c);
@@ -232,12 +231,6 @@ namespace UnityEngine
 
         public void SetBool(int id, bool v) => _values[id] = v;
         public void SetBool(string name, bool v) => SetBool(StringToHash(name), v);
-        public bool GetBool(int id) => _values.TryGetValue(id, out var v) && v is bool b && b;
-        public bool GetBool(string name) => GetBool(StringToHash(name));
-        public void SetFloat(int id, float v) => _values[id] = v;
-        public void SetFloat(string name, float v) => SetFloat(StringToHash(name), v);
-        public float GetFloat(int id) => _values.TryGetValue(id, out var v) && v is float f ? f : 0f;
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
         public void SetTrigger(int id) => _values[id] = true;
         public void SetTrigger(string name) => SetTrigger(StringToHash(name));
     }
