@@ -289,7 +289,7 @@ public class EnemyVision : MonoBehaviour
             Vector3 head = player.transform.position + Vector3.up * 1.4f;
             Vector3 toHead = head - eye;
             float distance = toHead.magnitude;
-            bool crouching = SemiFunc.PlayerIsCrouching(player);
+            bool crouching = player.isCrouching;
             float close = crouching ? VisionDistanceCloseCrouch : VisionDistanceClose;
             bool seen = distance <= close ||
                         (distance <= VisionDistance && Vector3.Angle(transform.forward, toHead) <= ViewAngle);

@@ -41,12 +41,12 @@ public static partial class GameWorld
         StaticGrabObject point = Mimic != null ? Mimic.GetComponentInChildren<StaticGrabObject>(true) : null;
         EnemyHealth health = Mimic != null ? Mimic.GetComponentInChildren<EnemyHealth>(true) : null;
         if (point == null || health == null) return new List<string> { "no health-grab point" };
-        var lines = new List<string> { $"before: {name} {player.playerHealth.health}, mimic {Private<int>(health, "healthCurrent")}" };
+        var lines = new List<string> { $"before: {name} {player.playerHealth.health}, mimic {health.healthCurrent}" };
         point.GrabStarted(player.physGrabber);
         if (!point.playerGrabbing.Contains(player.physGrabber)) lines.Add("grab refused (point is off)");
         Engine.Run(seconds);
         point.GrabEnded(player.physGrabber);
-        lines.Add($"after {seconds:0.##} s: {name} {player.playerHealth.health}, mimic {Private<int>(health, "healthCurrent")}");
+        lines.Add($"after {seconds:0.##} s: {name} {player.playerHealth.health}, mimic {health.healthCurrent}");
         return lines;
     }
 }

@@ -63,7 +63,7 @@ public static partial class GameWorld
         lines.Add($"mimic: {(mimic.gameObject.activeInHierarchy ? "spawned" : "despawned")}, state {Private<object>(mimic, "_state")}, activity {Private<object>(mimic, "_blendActivity")}, " +
                   $"disguise {(disguise != null ? disguise.playerName : "none")}, name tag '{nameText?.text ?? ""}', rig {(rig ? "cloned" : "none")}, at {mimic.transform.position}");
         var health = mimic.GetComponent<EnemyHealth>();
-        if (health != null) lines.Add($"mimic health: {Private<int>(health, "healthCurrent")}");
+        if (health != null) lines.Add($"mimic health: {health.healthCurrent}");
         return lines;
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for players speaking in the game: microphone frames, remote voices and TTS.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Photon.Voice;
@@ -22,7 +21,7 @@ public static partial class GameWorld
         if (!tts && LocalVoices.TryGetValue(player, out LocalVoiceFramed<float> voice))
         {
             if (!MicQueues.TryGetValue(voice, out Queue<float> queue)) MicQueues[voice] = queue = new Queue<float>();
-            foreach (float s in Resample(samples, sampleRate, voice.Info.SamplingRate)) queue.Enqueue(s);
+            foreach (float s in AudioSource.Resample(samples, sampleRate, voice.Info.SamplingRate)) queue.Enqueue(s);
             Engine.BeforeUpdate -= PumpMicrophones;
             Engine.BeforeUpdate += PumpMicrophones;
             return;
@@ -52,19 +51,5 @@ public static partial class GameWorld
             }
             MicCarry[voice] = carry;
         }
-    }
-
-    private static float[] Resample(float[] samples, int from, int to)
-    {
-        if (from == to) return samples;
-        var output = new float[(int)((long)samples.Length * to / from)];
-        for (int i = 0; i < output.Length; i++)
-        {
-            double src = (double)i * from / to;
-            int a = (int)src;
-            int b = Math.Min(a + 1, samples.Length - 1);
-            output[i] = (float)(samples[a] + (samples[b] - samples[a]) * (src - a));
-        }
-        return output;
     }
 }

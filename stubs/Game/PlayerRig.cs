@@ -93,7 +93,9 @@ public class SpringQuaternion
     public float minAngleZ;
     public float maxAngleZ;
     public bool bounce;
-
+    // The spring's eased rotation, kept between steps by SemiFunc.SpringQuaternionGet.
+    internal bool started;
+    internal Quaternion current;
 }
 
 /// <summary>The flashlight a player carries: its parts and the light's base intensity.</summary>

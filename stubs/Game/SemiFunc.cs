@@ -1,8 +1,6 @@
 // Stand-in for the game's static helper class SemiFunc (network, player, layer, enemy and math helpers).
 using System;
 using System.Collections.Generic;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.AI;
@@ -33,14 +31,14 @@ public static class SemiFunc
     public static PlayerAvatar PlayerAvatarLocal()
     {
         foreach (PlayerAvatar player in PlayerGetAll())
-            if (Field(player, "isLocal", false))
+            if (player.isLocal)
                 return player;
         return null;
     }
 
-    public static string PlayerGetName(PlayerAvatar player) => Field<string>(player, "playerName", null);
+    public static string PlayerGetName(PlayerAvatar player) => player?.playerName;
 
-    public static string PlayerGetSteamID(PlayerAvatar player) => Field<string>(player, "steamID", null);
+    public static string PlayerGetSteamID(PlayerAvatar player) => player?.steamID;
 
     public static PlayerAvatar PlayerAvatarGetFromSteamID(string steamID)
     {
@@ -52,24 +50,7 @@ public static class SemiFunc
         return null;
     }
 
-    internal static bool PlayerIsDisabled(PlayerAvatar player) =>
-        player == null || Field(player, "isDisabled", false) || Field(player, "deadSet", false);
-
-    internal static bool PlayerIsCrouching(PlayerAvatar player) => Field(player, "isCrouching", false);
-
-    /// <summary>Reads a (non-public) field of another game type by name; the fallback when it is missing.</summary>
-    private static T Field<T>(object instance, string name, T fallback)
-    {
-        if (instance == null)
-            return fallback;
-        for (Type t = instance.GetType(); t != null; t = t.BaseType)
-        {
-            FieldInfo f = t.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-            if (f != null)
-                return f.GetValue(instance) is T value ? value : fallback;
-        }
-        return fallback;
-    }
+    internal static bool PlayerIsDisabled(PlayerAvatar player) => player == null || player.isDisabled || player.deadSet;
 
     // ---- layers ----
 
@@ -118,9 +99,6 @@ public static class SemiFunc
         Vector3 away = count > 0 ? origin - sum / count : -enemy.transform.forward;
         away.y = 0f;
         if (away.sqrMagnitude < 0.01f)
-            away = -enemy.transform.forward;
-        away.y = 0f;
-        if (away.sqrMagnitude < 0.01f)
             away = Vector3.back;
         if (!NavMesh.SamplePosition(origin + away.normalized * 20f, out NavMeshHit hit, 10f, NavMesh.AllAreas))
             return false;
@@ -149,14 +127,6 @@ public static class SemiFunc
         return Vector3.Slerp(forward.normalized, direction.normalized, maxAngle / angle);
     }
 
-    private sealed class SpringState
-    {
-        public Quaternion Current;
-        public bool Started;
-    }
-
-    private static readonly ConditionalWeakTable<SpringQuaternion, SpringState> Springs = new ConditionalWeakTable<SpringQuaternion, SpringState>();
-
     /// <summary>Eases the spring's rotation toward the target at its speed and returns it.</summary>
     public static Quaternion SpringQuaternionGet(SpringQuaternion spring, Quaternion target, float deltaTime = -1f)
     {
@@ -164,16 +134,15 @@ public static class SemiFunc
             return target;
         if (deltaTime < 0f)
             deltaTime = Time.deltaTime;
-        SpringState state = Springs.GetOrCreateValue(spring);
-        if (!state.Started)
+        if (!spring.started)
         {
-            state.Started = true;
-            state.Current = target;
+            spring.started = true;
+            spring.current = target;
             return target;
         }
         float speed = spring.speed > 0f ? spring.speed : 20f;
-        state.Current = Quaternion.Slerp(state.Current, target, 1f - Mathf.Exp(-speed * deltaTime));
-        return state.Current;
+        spring.current = Quaternion.Slerp(spring.current, target, 1f - Mathf.Exp(-speed * deltaTime));
+        return spring.current;
     }
 
     private const float CanvasWidth = 720f;

@@ -1,5 +1,6 @@
 // The host's printout of what the mimic does as it happens: state and activity changes and voice lines.
 using System;
+using RepoMimicMod.Voice;
 using UnityEngine;
 
 namespace MimicHost
@@ -35,10 +36,7 @@ namespace MimicHost
                 string name = source.clip?.name ?? "";
                 bool glitch = name.Contains("Glitch");
                 int.TryParse(name.Substring(name.LastIndexOf('_') + 1), out int clipId);
-                Type managerType = Type.GetType("RepoMimicMod.Voice.VoiceSnippetManager, RepoMimicMod");
-                object manager = managerType?.GetProperty("Instance")?.GetValue(null);
-                object snippet = managerType?.GetMethod("GetSnippetById")?.Invoke(manager, new object[] { clipId });
-                string speaker = snippet?.GetType().GetProperty("SpeakerName")?.GetValue(snippet) as string ?? "?";
+                string speaker = VoiceSnippetManager.Instance.GetSnippetById(clipId)?.SpeakerName ?? "?";
                 Console.WriteLine($"[{Time.time,7:0.00}] mimic voice line: {speaker}'s clip {clipId}, {source.clip?.length:0.00} s, pitch {source.pitch:0.00}{(glitch ? ", glitch" : "")}");
             }
             _wasPlaying = playing;

@@ -1,5 +1,5 @@
 // Stand-in for Photon PUN: PhotonNetwork (room role, events, callback targets, pooled room instantiation over
-// the loopback relay) and PhotonView (view ids, ownership, Find).
+// the loopback relay) and PhotonView (view ids, Find).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -27,10 +27,6 @@ namespace Photon.Pun
 
         public List<Component> ObservedComponents = new List<Component>();
         public ViewSynchronization Synchronization { get; set; } = ViewSynchronization.UnreliableOnChange;
-
-        /// <summary>The actor that owns the view; 0 for room and scene objects, which the master client controls.</summary>
-        public int OwnerActorNr { get; set; }
-
 
         public int ViewID
         {
@@ -65,7 +61,7 @@ namespace Photon.Pun
 
         private static readonly List<object> Targets = new List<object>();
         private static readonly ConcurrentQueue<Action> Inbox = new ConcurrentQueue<Action>();
-        private static readonly Dictionary<int, int> LastViewIdByOwner = new Dictionary<int, int>();
+        private static int _lastViewId;
         // Guards the link and the room's instantiation cache, so a joining client gets the cache before any later message.
         private static readonly object Gate = new object();
         private static readonly List<byte[]> RoomCache = new List<byte[]>();
@@ -117,7 +113,14 @@ namespace Photon.Pun
                 Debug.LogError("PhotonNetwork.InstantiateRoomObject can only be called by the master client.");
                 return null;
             }
-            return InstantiateOwned(prefabName, position, rotation, 0);
+            GameObject go = PoolInstantiate(prefabName, position, rotation);
+            if (go == null) return null;
+            PhotonView[] views = go.GetComponentsInChildren<PhotonView>(true);
+            int[] ids = new int[views.Length];
+            for (int i = 0; i < views.Length; i++) ids[i] = NextViewId();
+            SetUp(go, views, ids);
+            if (InRoom) SendToPeer(Wire.Pack(MsgInstantiate, new object[] { prefabName, position, rotation, ids }), cache: true);
+            return go;
         }
 
         /// <summary>Opens a room on 127.0.0.1:port (0 picks a free port) with this process as master (actor 1) and
@@ -178,7 +181,7 @@ namespace Photon.Pun
             CloseRoom();
             Targets.Clear();
             while (Inbox.TryDequeue(out _)) { }
-            LastViewIdByOwner.Clear();
+            _lastViewId = 0;
             PhotonView.ForgetAll();
             PrefabPool = null;
             OfflineMode = true;
@@ -280,7 +283,7 @@ namespace Photon.Pun
             else if (kind == MsgInstantiate)
             {
                 if (_role == Role.Master) lock (Gate) RoomCache.Add(Wire.Pack(MsgInstantiate, content));
-                InstantiateRemote((string)content[0], (Vector3)content[1], (Quaternion)content[2], (int)content[3], (int[])content[4]);
+                InstantiateRemote((string)content[0], (Vector3)content[1], (Quaternion)content[2], (int[])content[3]);
             }
         }
 
@@ -304,26 +307,14 @@ namespace Photon.Pun
             ForTargets<IOnEventCallback>(t => t.OnEvent(photonEvent));
         }
 
-        private static GameObject InstantiateOwned(string prefabName, Vector3 position, Quaternion rotation, int owner)
-        {
-            GameObject go = PoolInstantiate(prefabName, position, rotation);
-            if (go == null) return null;
-            PhotonView[] views = go.GetComponentsInChildren<PhotonView>(true);
-            int[] ids = new int[views.Length];
-            for (int i = 0; i < views.Length; i++) ids[i] = NextViewId(owner);
-            SetUp(go, views, owner, ids);
-            if (InRoom) SendToPeer(Wire.Pack(MsgInstantiate, new object[] { prefabName, position, rotation, owner, ids }), cache: true);
-            return go;
-        }
-
-        private static void InstantiateRemote(string prefabName, Vector3 position, Quaternion rotation, int owner, int[] ids)
+        private static void InstantiateRemote(string prefabName, Vector3 position, Quaternion rotation, int[] ids)
         {
             GameObject go = PoolInstantiate(prefabName, position, rotation);
             if (go == null) return;
             PhotonView[] views = go.GetComponentsInChildren<PhotonView>(true);
             if (views.Length != ids.Length)
                 Debug.LogWarning($"PhotonNetwork: '{prefabName}' has {views.Length} PhotonViews here but {ids.Length} at the sender.");
-            SetUp(go, views, owner, ids);
+            SetUp(go, views, ids);
         }
 
         private static GameObject PoolInstantiate(string prefabName, Vector3 position, Quaternion rotation)
@@ -336,25 +327,18 @@ namespace Photon.Pun
             return PrefabPool.Instantiate(prefabName, position, rotation);
         }
 
-        /// <summary>Gives the views their ids and owner, then activates the object as PUN does with a pooled one.</summary>
-        private static void SetUp(GameObject go, PhotonView[] views, int owner, int[] ids)
+        /// <summary>Gives the views their ids, then activates the object as PUN does with a pooled one.</summary>
+        private static void SetUp(GameObject go, PhotonView[] views, int[] ids)
         {
-            for (int i = 0; i < views.Length && i < ids.Length; i++)
-            {
-                views[i].OwnerActorNr = owner;
-                views[i].ViewID = ids[i];
-            }
+            for (int i = 0; i < views.Length && i < ids.Length; i++) views[i].ViewID = ids[i];
             if (!go.activeSelf) go.SetActive(true);
         }
 
-        /// <summary>Ids as PUN hands them out: owner * 1000 + n (room objects: 1..999), skipping ids in use.</summary>
-        private static int NextViewId(int owner)
+        /// <summary>Room object ids as PUN hands them out (1, 2, ...), skipping ids in use.</summary>
+        private static int NextViewId()
         {
-            LastViewIdByOwner.TryGetValue(owner, out int last);
-            int id;
-            do id = owner * 1000 + ++last; while (PhotonView.Find(id) != null);
-            LastViewIdByOwner[owner] = last;
-            return id;
+            while (PhotonView.Find(++_lastViewId) != null) { }
+            return _lastViewId;
         }
     }
 }

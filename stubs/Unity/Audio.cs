@@ -130,7 +130,8 @@ namespace UnityEngine
             _paused = false;
         }
 
-        private static float[] Resample(float[] src, int from, int to)
+        /// <summary>Linear resampling of mono samples (the host and the game stand-ins share it).</summary>
+        internal static float[] Resample(float[] src, int from, int to)
         {
             if (from == to) return (float[])src.Clone();
             int n = (int)Math.Max(1, Math.Round((double)src.Length * to / from));
