@@ -81,7 +81,7 @@ namespace RepoMimicMod
 
             EnableValuableSabotage = config.Bind("Sabotage", "EnableValuableSabotage", true, "Let the Mimic damage valuables when nobody watches.");
             ValuableSearchRadius = config.Bind("Sabotage", "ValuableSearchRadius", 12f, "Radius in which the Mimic looks for valuables.");
-            ValuableSabotageStrength = config.Bind("Sabotage", "ValuableSabotageStrength", 1, "Number of breaks in one sabotage (1 to 3).");
+            ValuableSabotageStrength = config.Bind("Sabotage", "ValuableSabotageStrength", 1, "Sabotage strength: 1 is one light break, 2 two medium breaks, 3 two heavy breaks.");
             ValuableSabotageCooldownSeconds = config.Bind("Sabotage", "ValuableSabotageCooldownSeconds", 45f, "Seconds between sabotages.");
             EnableHazardPush = config.Bind("Sabotage", "EnableHazardPush", true, "Let the Mimic push players into hazards.");
             HazardPushForce = config.Bind("Sabotage", "HazardPushForce", 9f, "Strength of the push.");

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Reflection;
 using Photon.Pun;
 using RepoMimicMod.Mimic;
@@ -35,10 +36,16 @@ namespace RepoMimicMod.Tests
         public void GrabOnTheSpawnedMimicIsRefusedUntilItIsStunned()
         {
             SpawnMimic();
-            Assert.Equal(new[] { "looking at: nothing", "crosshair: Default", "grab: refused", "info text: ''" }, GameWorld.Grab("Ann"));
+            Assert.Equal(new[] { "looking at: nothing", "crosshair: Default", "grab: refused", "info text: ''", "grabbed event: none" }, GameWorld.Grab("Ann"));
 
+            // The mimic's own listener runs first: the grab makes it flee, then the stun holds it.
+            var mimic = (EnemyMimic)GameWorld.MimicComponent("EnemyMimic");
+            var states = new List<MimicAiState>();
+            GameWorld.Mimic.GetComponentInChildren<EnemyRigidbody>().onGrabbed.AddListener(() => states.Add(mimic.CurrentState));
             GameWorld.StunMimic(5f);
-            Assert.Equal(new[] { "looking at: Enemy", "crosshair: Grabable", "grab: started", "info text: ''" }, GameWorld.Grab("Ann"));
+            Engine.Run(0.5f); // its grab stays disabled for 0.3 s after the stun
+            Assert.Equal(new[] { "looking at: Enemy", "crosshair: Grabable", "grab: started", "info text: ''", "grabbed event: fired" }, GameWorld.Grab("Ann"));
+            Assert.Equal(new[] { MimicAiState.Evade }, states);
         }
 
         [Theory]
@@ -49,7 +56,11 @@ namespace RepoMimicMod.Tests
         {
             PhysGrabObject target = SpawnMimic();
             if (otherEnemy) target = OtherEnemy();
-            if (stunned) GameWorld.StunMimic(5f);
+            if (stunned)
+            {
+                GameWorld.StunMimic(5f);
+                Engine.Run(0.5f);
+            }
             bool blocked = !otherEnemy && !stunned;
             PhysGrabber grabber = Grabber("Ann");
             PhysGrabber.instance = grabber;

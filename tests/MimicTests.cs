@@ -129,6 +129,53 @@ namespace RepoMimicMod.Tests
         }
 
         [Fact]
+        public void ANoiseNearTheBlendingMimicIsInvestigatedThenItBlendsAgain()
+        {
+            EnemyMimic mimic = SpawnAfterSpeech();
+            Assert.True(RunUntil(() => mimic.CurrentState == MimicAiState.BlendWithPlayers, 1f));
+            GameWorld.Noise(mimic.transform.position.x + 3f, mimic.transform.position.z);
+            Assert.Equal(MimicAiState.Investigate, mimic.CurrentState);
+            Assert.True(RunUntil(() => mimic.CurrentState == MimicAiState.BlendWithPlayers, 8.5f));
+        }
+
+        [Fact]
+        public void UnwatchedValuablesAreBrokenAndALonePlayerWithTheBackTurnedIsPushedTowardTheHazard()
+        {
+            EnemyMimic mimic = SpawnAfterSpeech();
+            Engine.Run(12f);
+            GameWorld.Move("Ann", -20f, -20f, 225f);
+            GameWorld.Move("Bob", -22f, -20f, 225f);
+            Assert.True(RunUntil(() => mimic.CurrentState == MimicAiState.SabotageValuable, 15f));
+            Assert.True(RunUntil(() => mimic.CurrentState == MimicAiState.BlendWithPlayers, 8f));
+            Assert.True(ValuableDirector.instance.valuableList.Sum(v => GameWorld.Private<float>(v, "dollarValueCurrent")) < 6000f);
+
+            // Ann stands 2 metres from the pit (x = 10), facing it with her back to the mimic; Bob is far away.
+            GameWorld.Move("Ann", 8f, 0f, 90f);
+            Assert.True(RunUntil(() => mimic.CurrentState == MimicAiState.HazardPush, 20f));
+            Assert.True(RunUntil(() => mimic.CurrentState != MimicAiState.HazardPush, 6f));
+            Engine.Run(1f);
+            Assert.True(GameWorld.FindPlayer("Ann").transform.position.x > 8.5f);
+        }
+
+        [Fact]
+        public void AHeldValuableNudgesTheMimicSlowlyAndKnocksItDownFast()
+        {
+            EnemyMimic mimic = SpawnAfterSpeech();
+            Assert.True(RunUntil(() => mimic.CurrentState == MimicAiState.BlendWithPlayers, 1f));
+            EnemyHealth health = mimic.GetComponent<EnemyHealth>();
+            Vector3 before = mimic.transform.position;
+            GameWorld.Hit("Ann", 1f);
+            Assert.Equal(MimicAiState.BlendWithPlayers, mimic.CurrentState);
+            Assert.True(Vector3.Distance(before, mimic.transform.position) > 0.3f);
+            Assert.Equal(100, GameWorld.Private<int>(health, "healthCurrent"));
+
+            Engine.Run(0.5f);
+            GameWorld.Hit("Ann", 5f);
+            Assert.Equal(MimicAiState.Stunned, mimic.CurrentState);
+            Assert.True(GameWorld.Private<int>(health, "healthCurrent") < 100);
+        }
+
+        [Fact]
         public void J10_AnimationEventsByNameOnTheRigPlayFootstepsAndPostureSounds()
         {
             EnemyMimic mimic = SpawnAfterSpeech();

@@ -448,6 +448,16 @@ public class EnemyHealth : MonoBehaviour
         healthCurrent = Mathf.Min(health, healthCurrent + healAmount);
     }
 
+    /// <summary>A hit by an object hurts the enemy: the hurt, then onObjectHurt with the object (when objectHurt is on).</summary>
+    public void HurtObject(int _damage, PhysGrabObject _physGrabObject)
+    {
+        if (!objectHurt || dead)
+            return;
+        Hurt(Mathf.RoundToInt(_damage * objectHurtMultiplier), _physGrabObject.rb != null ? _physGrabObject.rb.linearVelocity : Vector3.zero);
+        onObjectHurtPhysObject = _physGrabObject;
+        onObjectHurt?.Invoke();
+    }
+
     public void Death(Vector3 _deathDirection)
     {
         if (dead)
@@ -519,6 +529,17 @@ public class EnemyRigidbody : MonoBehaviour
         {
             grabbed = false;
         }
+    }
+
+    /// <summary>Unity's contact report: an object a player holds touching the enemy fires onTouchPlayerGrabbedObject.</summary>
+    private void OnCollisionEnter(Collision other)
+    {
+        PhysGrabObject touched = other.gameObject.GetComponentInParent<PhysGrabObject>();
+        if (touched == null || touched == _physGrabObject || touched.playerGrabbing.Count == 0)
+            return;
+        onTouchGrabbedPhysObject = touched;
+        onTouchGrabbedPosition = other.point;
+        onTouchPlayerGrabbedObject?.Invoke();
     }
 
     public void DisableFollowPosition(float time, float resetSpeed)
@@ -629,6 +650,16 @@ public class EnemyDirector : MonoBehaviour
                     continue;
                 enemyList.Add(setup);
             }
+        }
+    }
+
+    /// <summary>A noise: every spawned enemy within the radius is told to investigate the point.</summary>
+    public void SetInvestigate(Vector3 position, float radius)
+    {
+        foreach (EnemyStateInvestigate investigate in FindObjectsByType<EnemyStateInvestigate>(FindObjectsSortMode.None))
+        {
+            if (Vector3.Distance(investigate.transform.position, position) <= radius)
+                investigate.Set(position);
         }
     }
 

@@ -1,5 +1,6 @@
-// Stand-in for a player's grab beam and health grab aimed at the mimic, as the game's frame does them.
+// Stand-in for a player's grab beam, health grab and a held valuable aimed at the mimic, as the game's frame does them.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public static partial class GameWorld
@@ -28,10 +29,41 @@ public static partial class GameWorld
         lines.Add($"grab: {(grabber.grabbedPhysGrabObject == target ? "started" : "refused")}");
         ItemInfoUI.instance.ItemInfoText(Mimic.enemyName, true);
         lines.Add($"info text: '{ItemInfoUI.instance.shownMessage}'");
-        grabber.grabbedPhysGrabObject = null;
-        grabber.grabbed = false;
+        // The beam holds for a frame, then the player lets go.
+        Engine.Step(Time.deltaTime);
+        EnemyRigidbody body = target.GetComponent<EnemyRigidbody>();
+        lines.Add($"grabbed event: {(body != null && body.grabbed ? "fired" : "none")}");
+        grabber.ReleaseObject();
         grabber.rayTarget = null;
         return lines;
+    }
+
+    /// <summary>
+    /// A player picks up the valuable nearest to them and swings it into the mimic: it reaches the
+    /// mimic's body at the given speed, the physics reports the contact, and a frame later the player lets go.
+    /// </summary>
+    public static List<string> Hit(string name, float speed)
+    {
+        PlayerAvatar player = FindPlayer(name);
+        EnemyRigidbody body = Mimic != null ? Mimic.GetComponentInChildren<EnemyRigidbody>() : null;
+        if (body == null) return new List<string> { "no mimic" };
+        ValuableObject valuable = ValuableDirector.instance.valuableList.OrderBy(v => Vector3.Distance(v.transform.position, player.transform.position)).FirstOrDefault();
+        if (valuable == null) return new List<string> { "no valuable to hold" };
+        PhysGrabObject held = valuable.GetComponent<PhysGrabObject>();
+        player.physGrabber.StartGrabbingPhysObject(held);
+        Vector3 toMimic = body.transform.position - player.transform.position;
+        toMimic.y = 0f;
+        Vector3 direction = toMimic.sqrMagnitude > 0.01f ? toMimic.normalized : player.transform.forward;
+        Vector3 point = body.transform.position + Vector3.up - direction * 0.3f;
+        held.transform.position = point - direction * 0.2f;
+        held.rb.linearVelocity = direction * speed;
+        EnemyHealth health = body.GetComponent<EnemyHealth>();
+        int before = health.healthCurrent;
+        Vector3 from = body.transform.position;
+        Physics.Contact(held.GetComponent<Collider>(), body.GetComponent<Collider>(), point);
+        Engine.Step(Time.deltaTime);
+        player.physGrabber.ReleaseObject();
+        return new List<string> { $"{name} hits the mimic with {valuable.name} at {speed:0.##} m/s: mimic health {before} -> {health.healthCurrent}, pushed {Vector3.Distance(from, body.transform.position):0.00} m" };
     }
 
     /// <summary>A player holds the mimic's health-grab point for the given seconds (a dead point refuses the grab).</summary>

@@ -1,4 +1,4 @@
-// Stand-in for what the game does to the mimic in a level (hurt, stun, leave) and what the host reads back.
+// Stand-in for what the game does to the mimic in a level (hurt, stun, leave, a noise), players moving, and what the host reads back.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,6 +18,13 @@ public static partial class GameWorld
     public static void HurtMimic(int damage) => Mimic?.GetComponentInChildren<EnemyHealth>(true)?.Hurt(damage, Vector3.forward);
 
     public static void StunMimic(float seconds) => Mimic?.GetComponentInChildren<EnemyStateStunned>(true)?.Set(seconds);
+
+    /// <summary>A loud noise at the point, heard by the enemies within 15 metres, as the game's noises reach them.</summary>
+    public static void Noise(float x, float z) => EnemyDirector.instance?.SetInvestigate(new Vector3(x, 0f, z), 15f);
+
+    /// <summary>A player walks to the point and turns to face the angle (degrees from +z, clockwise).</summary>
+    public static void Move(string name, float x, float z, float angle) =>
+        FindPlayer(name).transform.SetPositionAndRotation(new Vector3(x, 0f, z), Quaternion.Euler(0f, angle, 0f));
 
     /// <summary>The game tells the enemies to leave the level.</summary>
     public static void ForceLeave()
@@ -50,6 +57,9 @@ public static partial class GameWorld
                 ? $" ({string.Join(", ", seconds.Select(x => x.ToString("0.00")))} s; quality {string.Join(", ", quality.Select(x => x.ToString("0.00")))})"
                 : ""));
         }
+        lines.Add("players: " + string.Join(", ", Players.Select(p => $"{p.playerName} at {p.transform.position} facing {p.transform.rotation.eulerAngles.y:0}")));
+        if (ValuableDirector.instance != null)
+            lines.Add("valuables: " + string.Join(", ", ValuableDirector.instance.valuableList.Select(v => $"{v.name} {v.dollarValueCurrent:0}")));
         Component mimic = MimicComponent("EnemyMimic");
         if (mimic == null)
         {

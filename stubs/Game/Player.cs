@@ -33,8 +33,11 @@ public class PlayerAvatar : MonoBehaviour
     public Sound tumbleStartSound;
     public Sound tumbleStopSound;
 
-    /// <summary>Sum of the impulses ForceImpulse received (the player has no physics body here).</summary>
+    /// <summary>Sum of the impulses ForceImpulse received.</summary>
     public Vector3 forceImpulseTotal;
+
+    /// <summary>The slide a push gives the player along the floor (a body of mass 1, slowed as a Rigidbody is).</summary>
+    private Vector3 _pushVelocity;
 
     private PhotonView _photonView;
 
@@ -67,10 +70,17 @@ public class PlayerAvatar : MonoBehaviour
         }
     }
 
-    /// <summary>Pushes the player; the impulses are summed for the host to read.</summary>
+    private void Update()
+    {
+        transform.position += _pushVelocity * Time.deltaTime;
+        _pushVelocity *= Mathf.Max(0f, 1f - Rigidbody.ContactDamping * Time.deltaTime);
+    }
+
+    /// <summary>Pushes the player, who slides along the floor; the impulses are summed for the host to read.</summary>
     public void ForceImpulse(Vector3 force)
     {
         forceImpulseTotal += force;
+        _pushVelocity += new Vector3(force.x, 0f, force.z);
     }
 
     /// <summary>Notification that this player just gave health to someone else; nothing to do here.</summary>

@@ -46,11 +46,21 @@ public class PhysGrabber : MonoBehaviour
         }
     }
 
+    /// <summary>Starts holding the object, unless the object refuses the grab.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartGrabbingPhysObject(PhysGrabObject _physGrabObject)
     {
-        grabbedPhysGrabObject = _physGrabObject;
-        grabbed = _physGrabObject != null;
+        _physGrabObject?.GrabStarted(this);
+        grabbed = _physGrabObject != null && _physGrabObject.playerGrabbing.Contains(this);
+        grabbedPhysGrabObject = grabbed ? _physGrabObject : null;
+    }
+
+    /// <summary>Lets go of the held object.</summary>
+    public void ReleaseObject()
+    {
+        grabbedPhysGrabObject?.GrabEnded(this);
+        grabbedPhysGrabObject = null;
+        grabbed = false;
     }
 
     /// <summary>

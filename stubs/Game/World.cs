@@ -46,6 +46,12 @@ public class PhysGrabObject : MonoBehaviour
         grabbed = true;
     }
 
+    public void GrabEnded(PhysGrabber player)
+    {
+        playerGrabbing.Remove(player);
+        grabbed = playerGrabbing.Count > 0;
+    }
+
     public void ReleaseAll()
     {
         playerGrabbing.Clear();
@@ -85,10 +91,21 @@ public class StaticGrabObject : MonoBehaviour
 public class PhysGrabObjectImpactDetector : MonoBehaviour
 {
     private ValuableObject _valuable;
+    private PhysGrabObject _physGrabObject;
 
     private void Awake()
     {
         _valuable = GetComponent<ValuableObject>();
+        _physGrabObject = GetComponent<PhysGrabObject>();
+    }
+
+    /// <summary>Unity's contact report: an impact of 3 or more (speed times mass) hurts an enemy by twice the impact.</summary>
+    private void OnCollisionEnter(Collision other)
+    {
+        EnemyHealth enemy = other.gameObject.GetComponentInParent<EnemyHealth>();
+        float impact = other.relativeVelocity.magnitude * (_physGrabObject.rb != null ? _physGrabObject.rb.mass : 1f);
+        if (enemy != null && impact >= 3f)
+            enemy.HurtObject(Mathf.RoundToInt(impact * 2f), _physGrabObject);
     }
 
     public void BreakLight(Vector3 contactPoint, bool enemyBreak = false) => Break(0.1f, contactPoint, enemyBreak);
@@ -123,11 +140,12 @@ public class ValuableObject : MonoBehaviour
         impactDetector = GetComponent<PhysGrabObjectImpactDetector>();
         rb = GetComponent<Rigidbody>();
         physGrabObject = GetComponent<PhysGrabObject>();
-        dollarValueCurrent = dollarValueOriginal;
     }
 
+    /// <summary>The value is set up once the level has placed the valuable: its original worth.</summary>
     private void Start()
     {
+        dollarValueCurrent = dollarValueOriginal;
         if (ValuableDirector.instance != null && !ValuableDirector.instance.valuableList.Contains(this))
             ValuableDirector.instance.valuableList.Add(this);
     }

@@ -106,6 +106,15 @@ namespace MimicHost
                 case "leave":
                     GameWorld.ForceLeave();
                     break;
+                case "noise":
+                    GameWorld.Noise(Number(w[1]), Number(w[2]));
+                    break;
+                case "move":
+                    GameWorld.Move(w[1], Number(w[2]), Number(w[3]), Number(w[4]));
+                    break;
+                case "hit":
+                    foreach (string l in GameWorld.Hit(w[1], Number(w[2]))) Console.WriteLine(l);
+                    break;
                 case "status":
                     foreach (string l in GameWorld.Status()) Console.WriteLine(l);
                     break;

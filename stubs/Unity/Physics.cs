@@ -1,4 +1,4 @@
-// Stand-in for Unity's physics: colliders, Rigidbody (plain integration of its velocity), HingeJoint, LayerMask and Physics queries that box-test the scene's BoxColliders.
+// Stand-in for Unity's physics: colliders, Rigidbody (plain integration of its velocity), HingeJoint, LayerMask, Physics queries that box-test the scene's BoxColliders, and contacts that whoever moves a body reports (Physics.Contact).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -120,6 +120,25 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>
+    /// A contact as Unity reports it to OnCollisionEnter: the other collider, the relative velocity of
+    /// the two bodies and the contact point. No contacts are simulated; Physics.Contact reports one.
+    /// </summary>
+    public class Collision
+    {
+        public Collision(Collider collider, Vector3 relativeVelocity, Vector3 point)
+        {
+            this.collider = collider;
+            this.relativeVelocity = relativeVelocity;
+            this.point = point;
+        }
+
+        public Collider collider { get; }
+        public GameObject gameObject => collider.gameObject;
+        public Vector3 relativeVelocity { get; }
+        public Vector3 point { get; }
+    }
+
     public struct RaycastHit
     {
         public Collider collider { get; set; }
@@ -177,6 +196,27 @@ namespace UnityEngine
 
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Fill(CastAll(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), results);
+
+        /// <summary>Two colliders touch at the point: OnCollisionEnter on the scripts of both objects, as Unity's physics reports a contact.</summary>
+        public static void Contact(Collider a, Collider b, Vector3 point)
+        {
+            Vector3 relative = Velocity(a) - Velocity(b);
+            Report(a.gameObject, new Collision(b, relative, point));
+            Report(b.gameObject, new Collision(a, -relative, point));
+        }
+
+        private static Vector3 Velocity(Collider c)
+        {
+            Rigidbody rb = c.GetComponentInParent<Rigidbody>();
+            return rb != null ? rb.linearVelocity : Vector3.zero;
+        }
+
+        private static void Report(GameObject g, Collision collision)
+        {
+            foreach (MonoBehaviour mb in g.components.OfType<MonoBehaviour>().ToList())
+                if (mb.isActiveAndEnabled)
+                    mb.GetType().GetMethod("OnCollisionEnter", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, new[] { typeof(Collision) }, null)?.Invoke(mb, new object[] { collision });
+        }
 
         /// <summary>Records that two colliders do not collide (there is no contact simulation to apply it to).</summary>
         public static void IgnoreCollision(Collider a, Collider b, bool ignore = true)
