@@ -88,7 +88,8 @@ namespace RepoMimicMod.Tests
             EnemyMimic master = Mimic(heard: "Bob");
             using var tap = new TcpClient();
             tap.Connect(IPAddress.Loopback, _port);
-            byte[] spawn = ReadFrame(tap.GetStream()); // the room's cached instantiation, sent as the link opens
+            // The room's cache, sent as the link opens: the mimic's instantiation and its buffered spawn.
+            byte[] spawn = ReadFrame(tap.GetStream()).Concat(ReadFrame(tap.GetStream())).ToArray();
             var wire = new MemoryStream();
             var copying = tap.GetStream().CopyToAsync(wire);
             Assert.True(Until(() => Voice(master).isPlaying));
@@ -99,7 +100,7 @@ namespace RepoMimicMod.Tests
             PhotonNetwork.LeaveRoom();
             copying.Wait(5000);
 
-            // The client: only Ann has been heard here, so its copy first dresses as Ann.
+            // The client: only Ann has been heard here, so its copy, spawned by the master's spawn alone, first dresses as Ann.
             Start();
             GameWorld.AddPlayer("Ann");
             GameWorld.AddPlayer("Bob");
@@ -111,7 +112,7 @@ namespace RepoMimicMod.Tests
             using TcpClient room = listener.AcceptTcpClient();
             listener.Stop();
             room.GetStream().Write(spawn);
-            Assert.True(Until(() => !GameWorld.SpawnMimic().StartsWith("spawned nothing")));
+            Assert.True(Until(() => GameWorld.Private<PlayerAvatar>(GameWorld.MimicComponent("EnemyMimic"), "_disguisePlayer") != null));
             var client = (EnemyMimic)GameWorld.MimicComponent("EnemyMimic");
             Assert.Equal("Ann", GameWorld.Private<PlayerAvatar>(client, "_disguisePlayer").playerName);
 

@@ -61,8 +61,17 @@ public class EnemyParent : MonoBehaviour
             forceLeave = true;
     }
 
-    /// <summary>Activates the enemy and starts its spawn state (OnSpawn fires on its next frame).</summary>
+    /// <summary>In a room the master spawns the enemy through its view, so every peer's copy spawns; otherwise it spawns here.</summary>
     public void Spawn()
+    {
+        PhotonView view = GetComponent<PhotonView>();
+        if (!SemiFunc.IsMultiplayer() || view == null) SpawnRPC();
+        else if (PhotonNetwork.IsMasterClient && !Spawned) view.RPC(nameof(SpawnRPC), RpcTarget.AllBuffered);
+    }
+
+    /// <summary>Activates the enemy and starts its spawn state (OnSpawn fires on its next frame).</summary>
+    [PunRPC]
+    private void SpawnRPC()
     {
         FindEnemy();
         if (Spawned || Enemy == null)
@@ -76,8 +85,17 @@ public class EnemyParent : MonoBehaviour
             Enemy.StateSpawn.Begin();
     }
 
-    /// <summary>Fires OnDespawn and deactivates the enemy. Does nothing when not spawned.</summary>
+    /// <summary>In a room the master despawns the enemy through its view, on every peer; otherwise here.</summary>
     public void Despawn()
+    {
+        PhotonView view = GetComponent<PhotonView>();
+        if (!SemiFunc.IsMultiplayer() || view == null) DespawnRPC();
+        else if (PhotonNetwork.IsMasterClient && Spawned) view.RPC(nameof(DespawnRPC), RpcTarget.AllBuffered);
+    }
+
+    /// <summary>Fires OnDespawn and deactivates the enemy. Does nothing when not spawned.</summary>
+    [PunRPC]
+    private void DespawnRPC()
     {
         FindEnemy();
         if (!Spawned || Enemy == null)

@@ -24,7 +24,10 @@ public static partial class GameWorld
     public static readonly List<PlayerAvatar> Players = new List<PlayerAvatar>();
     public static readonly Dictionary<PlayerAvatar, LocalVoiceFramed<float>> LocalVoices = new Dictionary<PlayerAvatar, LocalVoiceFramed<float>>();
     public static GameObject SourceEnemyPrefab { get; private set; }
-    public static EnemyParent Mimic { get; private set; }
+    private static EnemyParent _mimic;
+
+    /// <summary>The mimic this process spawned or, on a client, the master's one once its copy has arrived through the room.</summary>
+    public static EnemyParent Mimic => _mimic != null || PhotonNetwork.IsMasterClient ? _mimic : (_mimic = ArrivedMimic());
     public static GameObject Level { get; private set; }
 
     /// <summary>
@@ -68,7 +71,7 @@ public static partial class GameWorld
         Players.Clear();
         LocalVoices.Clear();
         SourceEnemyPrefab = null;
-        Mimic = null;
+        _mimic = null;
         Level = null;
         _prefabs = null;
     }
@@ -287,6 +290,10 @@ public static partial class GameWorld
         return lines;
     }
 
+    /// <summary>The live copy of the mimic that Photon instantiated here for the room (prefabs are inactive).</summary>
+    private static EnemyParent ArrivedMimic() =>
+        Object.FindObjectsByType<EnemyParent>(FindObjectsSortMode.None).FirstOrDefault(p => p.name == MimicPath.Substring(MimicPath.LastIndexOf('/') + 1));
+
     private static string Names(List<EnemySetup> setups) =>
         string.Join(", ", setups.Select(s => s == null ? "?" : s.name + (s.rarityPreset != null ? $" (rarity {s.rarityPreset.chance:0.##})" : "")));
 
@@ -328,21 +335,15 @@ public static partial class GameWorld
 
     /// <summary>
     /// The game spawns the mimic's enemy setup, through the singleplayer pool, or through
-    /// Photon and the multiplayer pool in a room.
+    /// Photon and the multiplayer pool in a room (on the master; a client's director spawns
+    /// nothing, the master's spawn reaches it through the room).
     /// </summary>
     public static string SpawnMimic()
     {
         if (EnemyDirector.instance == null) return "no level";
         EnemyParent parent = EnemyDirector.instance.SpawnEnemy(MimicPath, new Vector3(-3f, 0f, 3f));
-        if (parent == null)
-        {
-            // On a client the master's spawn arrives through the room (during a frame) instead.
-            Engine.Step(Time.deltaTime);
-            parent = Object.FindObjectsOfType<EnemyParent>(true).FirstOrDefault(p => p.name.Contains("Mimic") && p.GetComponentInChildren<PhotonView>(true)?.ViewID > 0);
-            if (parent != null) parent.Spawn();
-        }
-        Mimic = parent;
         if (parent == null) return "spawned nothing";
+        _mimic = parent;
         Engine.Step(Time.deltaTime);
         var view = parent.GetComponentInChildren<PhotonView>(true);
         return $"spawned {parent.name} (view {view?.ViewID ?? 0}) at {parent.transform.position}";

@@ -1,10 +1,11 @@
 // Stand-in for Photon PUN: PhotonNetwork (room role, events, callback targets, pooled room instantiation over
-// the loopback relay) and PhotonView (view ids, Find).
+// the loopback relay) and PhotonView (view ids, Find, RPCs).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using ExitGames.Client.Photon;
 using Photon.Realtime;
@@ -19,6 +20,13 @@ namespace Photon.Pun
     {
         GameObject Instantiate(string prefabId, Vector3 position, Quaternion rotation);
     }
+
+    /// <summary>Marks a method that PhotonView.RPC may call by name.</summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public class PunRPC : Attribute { }
+
+    /// <summary>Who runs an RPC; the room keeps buffered ones for a client that joins later.</summary>
+    public enum RpcTarget { All, Others, AllBuffered, OthersBuffered }
 
     public class PhotonView : MonoBehaviour, ICloneAware
     {
@@ -47,6 +55,25 @@ namespace Photon.Pun
 
         internal static void ForgetAll() => Live.Clear();
 
+        /// <summary>Calls the [PunRPC] method of that name on this object's components: for All here at once, and in a
+        /// room on the other process's copy (the view with the same id) during its frames.</summary>
+        public void RPC(string methodName, RpcTarget target, params object[] parameters) =>
+            PhotonNetwork.RPC(this, methodName, target, parameters ?? new object[0]);
+
+        internal void Execute(string methodName, object[] parameters)
+        {
+            const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+            bool found = false;
+            foreach (MonoBehaviour target in gameObject.GetComponents<MonoBehaviour>())
+            {
+                MethodInfo method = target.GetType().GetMethod(methodName, Any);
+                if (method == null || !method.IsDefined(typeof(PunRPC), true)) continue;
+                found = true;
+                method.Invoke(target, parameters);
+            }
+            if (!found) Debug.LogError($"PhotonView {ViewID}: no [PunRPC] method '{methodName}' on '{name}'.");
+        }
+
         // A copy made by Object.Instantiate gets its own id from whoever instantiates it.
         void ICloneAware.OnCloned() => _viewId = 0;
     }
@@ -56,6 +83,7 @@ namespace Photon.Pun
         private enum Role { None, Master, Client }
         private const byte MsgEvent = 1;
         private const byte MsgInstantiate = 2;
+        private const byte MsgRpc = 3;
         private const int MasterActor = 1;
         private const int ClientActor = 2;
 
@@ -121,6 +149,14 @@ namespace Photon.Pun
             SetUp(go, views, ids);
             if (InRoom) SendToPeer(Wire.Pack(MsgInstantiate, new object[] { prefabName, position, rotation, ids }), cache: true);
             return go;
+        }
+
+        /// <summary>Sends the call to the other process (kept in the room's cache when buffered), then runs it here for All.</summary>
+        internal static void RPC(PhotonView view, string methodName, RpcTarget target, object[] parameters)
+        {
+            bool buffered = target == RpcTarget.AllBuffered || target == RpcTarget.OthersBuffered;
+            if (InRoom) SendToPeer(Wire.Pack(MsgRpc, new object[] { view.ViewID, methodName, buffered, parameters }), cache: buffered);
+            if (target == RpcTarget.All || target == RpcTarget.AllBuffered) view.Execute(methodName, parameters);
         }
 
         /// <summary>Opens a room on 127.0.0.1:port (0 picks a free port) with this process as master (actor 1) and
@@ -284,6 +320,13 @@ namespace Photon.Pun
             {
                 if (_role == Role.Master) lock (Gate) RoomCache.Add(Wire.Pack(MsgInstantiate, content));
                 InstantiateRemote((string)content[0], (Vector3)content[1], (Quaternion)content[2], (int[])content[3]);
+            }
+            else if (kind == MsgRpc)
+            {
+                if (_role == Role.Master && (bool)content[2]) lock (Gate) RoomCache.Add(Wire.Pack(MsgRpc, content));
+                PhotonView view = PhotonView.Find((int)content[0]);
+                if (view == null) Debug.LogWarning($"PhotonNetwork: RPC '{content[1]}' for view {content[0]}, which does not exist here.");
+                else view.Execute((string)content[1], (object[])content[3]);
             }
         }
 
