@@ -142,16 +142,19 @@ namespace RepoMimicMod.Tests
         public void UnwatchedValuablesAreBrokenAndALonePlayerWithTheBackTurnedIsPushedTowardTheHazard()
         {
             EnemyMimic mimic = SpawnAfterSpeech();
-            Engine.Run(12f);
+            EnemyNavMeshAgent agent = GameWorld.Mimic.GetComponentInChildren<EnemyNavMeshAgent>();
+            Engine.Run(14f); // both cooldowns from the spawn are over
             GameWorld.Move("Ann", -20f, -20f, 225f);
             GameWorld.Move("Bob", -22f, -20f, 225f);
-            Assert.True(RunUntil(() => mimic.CurrentState == MimicAiState.SabotageValuable, 15f));
+            agent.Warp(new Vector3(6f, 0f, 2f), true);
+            Assert.True(RunUntil(() => mimic.CurrentState == MimicAiState.SabotageValuable, 10f));
             Assert.True(RunUntil(() => mimic.CurrentState == MimicAiState.BlendWithPlayers, 8f));
             Assert.True(ValuableDirector.instance.valuableList.Sum(v => GameWorld.Private<float>(v, "dollarValueCurrent")) < 6000f);
 
             // Ann stands 2 metres from the pit (x = 10), facing it with her back to the mimic; Bob is far away.
             GameWorld.Move("Ann", 8f, 0f, 90f);
-            Assert.True(RunUntil(() => mimic.CurrentState == MimicAiState.HazardPush, 20f));
+            agent.Warp(new Vector3(3f, 0f, 0f), true);
+            Assert.True(RunUntil(() => mimic.CurrentState == MimicAiState.HazardPush, 10f));
             Assert.True(RunUntil(() => mimic.CurrentState != MimicAiState.HazardPush, 6f));
             Engine.Run(1f);
             Assert.True(GameWorld.FindPlayer("Ann").transform.position.x > 8.5f);

@@ -26,7 +26,7 @@ namespace Photon.Pun
     public class PunRPC : Attribute { }
 
     /// <summary>Who runs an RPC; the room keeps buffered ones for a client that joins later.</summary>
-    public enum RpcTarget { All, Others, AllBuffered, OthersBuffered }
+    public enum RpcTarget { All, AllBuffered }
 
     public class PhotonView : MonoBehaviour, ICloneAware
     {
@@ -55,7 +55,7 @@ namespace Photon.Pun
 
         internal static void ForgetAll() => Live.Clear();
 
-        /// <summary>Calls the [PunRPC] method of that name on this object's components: for All here at once, and in a
+        /// <summary>Calls the [PunRPC] method of that name on this object's components: here at once, and in a
         /// room on the other process's copy (the view with the same id) during its frames.</summary>
         public void RPC(string methodName, RpcTarget target, params object[] parameters) =>
             PhotonNetwork.RPC(this, methodName, target, parameters ?? new object[0]);
@@ -151,12 +151,12 @@ namespace Photon.Pun
             return go;
         }
 
-        /// <summary>Sends the call to the other process (kept in the room's cache when buffered), then runs it here for All.</summary>
+        /// <summary>Sends the call to the other process (kept in the room's cache when buffered), then runs it here.</summary>
         internal static void RPC(PhotonView view, string methodName, RpcTarget target, object[] parameters)
         {
-            bool buffered = target == RpcTarget.AllBuffered || target == RpcTarget.OthersBuffered;
+            bool buffered = target == RpcTarget.AllBuffered;
             if (InRoom) SendToPeer(Wire.Pack(MsgRpc, new object[] { view.ViewID, methodName, buffered, parameters }), cache: buffered);
-            if (target == RpcTarget.All || target == RpcTarget.AllBuffered) view.Execute(methodName, parameters);
+            view.Execute(methodName, parameters);
         }
 
         /// <summary>Opens a room on 127.0.0.1:port (0 picks a free port) with this process as master (actor 1) and
