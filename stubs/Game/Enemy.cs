@@ -414,14 +414,17 @@ public class EnemyHealth : MonoBehaviour
     internal List<Renderer> renderers = new List<Renderer>();
     internal List<Material> sharedMaterials = new List<Material>();
     internal List<Material> instancedMaterials = new List<Material>();
-    internal int materialHurtColor = 1;
-    internal int materialHurtAmount = 2;
+    internal int materialHurtColor;
+    internal int materialHurtAmount;
     internal Color hurtColor = new Color(1f, 0f, 0f, 1f);
     internal PhysGrabObject onObjectHurtPhysObject;
 
     private void Awake()
     {
         healthCurrent = health;
+        // The hurt tint's shader properties, by name.
+        materialHurtColor = Shader.PropertyToID("_ColorOverlay");
+        materialHurtAmount = Shader.PropertyToID("_ColorOverlayAmount");
     }
 
     /// <summary>Back to full health and alive.</summary>

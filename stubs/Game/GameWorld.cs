@@ -46,13 +46,12 @@ public static partial class GameWorld
         scene.AddComponent<Aim>();
         scene.AddComponent<ItemInfoUI>();
         scene.AddComponent<Materials>();
-        scene.AddComponent<SpectateCamera>();
         var camera = new GameObject("Main Camera") { tag = "MainCamera" };
         camera.AddComponent<Camera>();
         var ui = new GameObject("World Space UI").AddComponent<WorldSpaceUIParent>();
-        var namePrefab = new GameObject("Player Name");
+        // A UI object's transform is its RectTransform, as in Unity.
+        var namePrefab = new GameObject("Player Name", typeof(RectTransform));
         namePrefab.transform.SetParent(Prefabs(), false);
-        namePrefab.AddComponent<RectTransform>();
         var nameUi = namePrefab.AddComponent<WorldSpaceUIPlayerName>();
         nameUi.positionOffset = new Vector3(0f, 0.4f, 0f);
         nameUi.text = namePrefab.AddComponent<TMPro.TextMeshProUGUI>();
