@@ -62,6 +62,8 @@ public static partial class GameWorld
         bool rig = visuals != null && visuals.transform.Find("MimicPlayerRig") != null;
         lines.Add($"mimic: {(mimic.gameObject.activeInHierarchy ? "spawned" : "despawned")}, state {Private<object>(mimic, "_state")}, activity {Private<object>(mimic, "_blendActivity")}, " +
                   $"disguise {(disguise != null ? disguise.playerName : "none")}, name tag '{nameText?.text ?? ""}', rig {(rig ? "cloned" : "none")}, at {mimic.transform.position}");
+        bool tagShown = nameText != null && nameText.isActiveAndEnabled && nameText.color.a > 0f;
+        lines.Add($"mimic name tag: {(tagShown ? "shown" : "hidden")}, '{nameText?.text ?? ""}', alpha {nameText?.color.a ?? 0f:0.00}");
         var health = mimic.GetComponent<EnemyHealth>();
         if (health != null) lines.Add($"mimic health: {health.healthCurrent}");
         return lines;

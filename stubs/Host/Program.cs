@@ -106,6 +106,9 @@ namespace MimicHost
                 case "leave":
                     GameWorld.ForceLeave();
                     break;
+                case "look":
+                    GameWorld.LookAtMimic(Number(w[1]));
+                    goto case "wait";
                 case "status":
                     foreach (string l in GameWorld.Status()) Console.WriteLine(l);
                     break;
