@@ -77,7 +77,7 @@ namespace RepoMimicMod.Tests
         }
 
         [Fact]
-        public void J6_MimicWearsAClonedRigAndTheCopiedPlayersNameTag()
+        public void J6_MimicWearsAClonedRigAndTheCopiedPlayersNameTagWhichShowsWhileWatchedAndHidesOnDeath()
         {
             EnemyMimic mimic = SpawnAfterSpeech();
             PlayerAvatar disguise = GameWorld.Private<PlayerAvatar>(mimic, "_disguisePlayer");
@@ -90,10 +90,20 @@ namespace RepoMimicMod.Tests
             Assert.True(rig.GetComponentsInChildren<Renderer>(true).Length > 0);
             // The clone runs none of the player's own scripts.
             Assert.Null(rig.GetComponentInChildren<PlayerAvatarVisuals>(true));
-            Assert.Equal(disguise.playerName, GameWorld.Private<TMPro.TextMeshProUGUI>(visuals, "_nameplateText").text);
+            var tag = GameWorld.Private<TMPro.TextMeshProUGUI>(visuals, "_nameplateText");
+            Assert.Equal(disguise.playerName, tag.text);
             Assert.Contains(mimic.GetComponentsInChildren<Transform>(true), t => t.name == "MimicFlashlight");
             Assert.Contains(mimic.GetComponentsInChildren<Transform>(true), t => t.name == "MimicMapWrapper");
             Assert.Contains(mimic.GetComponentsInChildren<Transform>(true), t => t.name == "MimicGrabBeam");
+
+            // The tag shows only while the local player looks at the mimic, and goes when it dies.
+            Assert.False(tag.isActiveAndEnabled);
+            GameWorld.LookAtMimic(5f);
+            Assert.True(RunUntil(() => tag.isActiveAndEnabled, 5f), "the tag never showed to the watching player");
+            Assert.Equal(disguise.playerName, tag.text);
+            GameWorld.HurtMimic(1000);
+            Assert.False(mimic.gameObject.activeInHierarchy);
+            Assert.False(tag.isActiveAndEnabled);
         }
 
         [Fact]

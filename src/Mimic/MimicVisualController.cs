@@ -1286,8 +1286,8 @@ namespace RepoMimicMod.Mimic
         /// Creates a copy of the game's player name tag under the world-space UI parent, but only
         /// when the config option is on and a name was read. The component that would position it
         /// is destroyed after its text and private positionOffset are taken, so UpdateNameplate
-        /// alone drives the tag. The text starts fully transparent and the visibility timers start
-        /// at zero.
+        /// drives the tag and OnDisable hides it. The text starts fully transparent and the
+        /// visibility timers start at zero.
         /// </summary>
         private void CreatePlayerNameplate()
         {
@@ -2473,6 +2473,18 @@ namespace RepoMimicMod.Mimic
             position = transform.position + Vector3.up * 0.85f;
             rotation = transform.rotation;
             return false;
+        }
+
+        /// <summary>
+        /// The game deactivates the enemy when it dies or despawns, which stops UpdateNameplate, so
+        /// the name tag, which lives outside this hierarchy, is hidden here.
+        /// </summary>
+        private void OnDisable()
+        {
+            if (_nameplateText != null)
+            {
+                _nameplateText.enabled = false;
+            }
         }
 
         /// <summary>
