@@ -41,7 +41,7 @@ public static partial class GameWorld
         return source != null ? source.Played.ToArray() : new float[0];
     }
 
-    /// <summary>The clips per speaker, then the mimic's state, activity, disguise and name tag.</summary>
+    /// <summary>The clips per speaker, players and valuables, then the mimic's state, activity, disguise and name tag.</summary>
     public static List<string> Status()
     {
         var lines = new List<string>();
@@ -71,7 +71,9 @@ public static partial class GameWorld
         var nameText = Private<TMPro.TextMeshProUGUI>(visuals, "_nameplateText");
         bool rig = visuals != null && visuals.transform.Find("MimicPlayerRig") != null;
         lines.Add($"mimic: {(mimic.gameObject.activeInHierarchy ? "spawned" : "despawned")}, state {Private<object>(mimic, "_state")}, activity {Private<object>(mimic, "_blendActivity")}, " +
-                  $"disguise {(disguise != null ? disguise.playerName : "none")}, name tag '{nameText?.text ?? ""}', rig {(rig ? "cloned" : "none")}, at {mimic.transform.position}");
+                  $"disguise {(disguise != null ? disguise.playerName : "none")}, rig {(rig ? "cloned" : "none")}, at {mimic.transform.position}");
+        bool tagShown = nameText != null && nameText.isActiveAndEnabled && nameText.color.a > 0f;
+        lines.Add($"mimic name tag: {(tagShown ? "shown" : "hidden")}, '{nameText?.text ?? ""}', alpha {nameText?.color.a ?? 0f:0.00}");
         var health = mimic.GetComponent<EnemyHealth>();
         if (health != null) lines.Add($"mimic health: {health.healthCurrent}");
         return lines;

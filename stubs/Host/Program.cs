@@ -115,6 +115,9 @@ namespace MimicHost
                 case "hit":
                     foreach (string l in GameWorld.Hit(w[1], Number(w[2]))) Console.WriteLine(l);
                     break;
+                case "look":
+                    GameWorld.LookAtMimic(Number(w[1]));
+                    goto case "wait";
                 case "status":
                     foreach (string l in GameWorld.Status()) Console.WriteLine(l);
                     break;
