@@ -25,6 +25,9 @@ namespace RepoMimicMod.Tests
     {
         public static readonly List<string> Log = new List<string>();
 
+        /// <summary>Every test starts from the same random state, whatever ran before it.</summary>
+        public const int Seed = 12345;
+
         public static string NewGameDir()
         {
             string dir = Path.Combine(Path.GetTempPath(), "mimic-tests", Guid.NewGuid().ToString("N"));
@@ -53,6 +56,7 @@ namespace RepoMimicMod.Tests
             foreach (FieldInfo f in typeof(MimicPrefabFactory).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
                 if (!f.IsInitOnly && !f.IsLiteral) f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
             Engine.Reset();
+            UnityEngine.Random.InitState(Seed);
             Chainloader.Reset();
             PhotonNetwork.Reset();
             GameWorld.Reset();
