@@ -38,7 +38,9 @@ public static partial class GameWorld
     {
         Paths.GameRootPath = gameDir;
         if (masterPort > 0) PhotonNetwork.HostRoom(masterPort);
+        // A joining client holds the room's messages until its level is loaded, as the game does.
         if (clientPort > 0) PhotonNetwork.JoinRoom(clientPort);
+        PhotonNetwork.IsMessageQueueRunning = clientPort == 0;
 
         var scene = new GameObject("Game");
         scene.AddComponent<GameDirector>();
@@ -276,6 +278,7 @@ public static partial class GameWorld
         sourceSetup.spawnObjects.Add(prefabRef);
         director.enemiesDifficulty2.Add(sourceSetup);
 
+        PhotonNetwork.IsMessageQueueRunning = true;
         Engine.Step(Time.deltaTime);
         director.AmountSetup();
 

@@ -105,6 +105,8 @@ namespace Photon.Pun
         public static bool IsMasterClient => _role != Role.Client;
         public static Player LocalPlayer { get; } = new Player(MasterActor);
         public static IPunPrefabPool PrefabPool { get; set; }
+        /// <summary>While false, what arrives from the other process waits (a game holds it while it loads a level).</summary>
+        public static bool IsMessageQueueRunning { get; set; } = true;
 
         public static void AddCallbackTarget(object target)
         {
@@ -221,6 +223,7 @@ namespace Photon.Pun
             PhotonView.ForgetAll();
             PrefabPool = null;
             OfflineMode = true;
+            IsMessageQueueRunning = true;
             EnsurePump();
         }
 
@@ -233,7 +236,7 @@ namespace Photon.Pun
         /// <summary>Main thread, every frame: runs what arrived from the other process.</summary>
         private static void Pump()
         {
-            while (Inbox.TryDequeue(out Action action))
+            while (IsMessageQueueRunning && Inbox.TryDequeue(out Action action))
             {
                 try { action(); }
                 catch (Exception ex) { Debug.LogException(ex); }
