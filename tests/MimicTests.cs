@@ -104,6 +104,13 @@ namespace RepoMimicMod.Tests
             GameWorld.HurtMimic(1000);
             Assert.False(mimic.gameObject.activeInHierarchy);
             Assert.False(tag.isActiveAndEnabled);
+
+            // A respawn takes a new disguise and frees the last one's hurt-tint copies.
+            var tints = GameWorld.Private<List<Material>>(mimic.GetComponent<EnemyHealth>(), "instancedMaterials").ToList();
+            Assert.NotEmpty(tints);
+            GameWorld.Mimic.Spawn();
+            Engine.Step(1f / 60f);
+            Assert.All(tints, m => Assert.False(m));
         }
 
         [Fact]
@@ -158,8 +165,14 @@ namespace RepoMimicMod.Tests
             GameWorld.Move("Bob", -22f, -20f, 225f);
             agent.Warp(new Vector3(6f, 0f, 2f), true);
             Assert.True(RunUntil(() => mimic.CurrentState == MimicAiState.SabotageValuable, 10f));
-            Assert.True(RunUntil(() => mimic.CurrentState == MimicAiState.BlendWithPlayers, 8f));
-            Assert.True(ValuableDirector.instance.valuableList.Sum(v => GameWorld.Private<float>(v, "dollarValueCurrent")) < 6000f);
+            Assert.True(RunUntil(() => ValuableDirector.instance.valuableList.Sum(v => GameWorld.Private<float>(v, "dollarValueCurrent")) < 6000f, 8f));
+            // Bob grabs the valuable right after the break: the attempt ends, the configured cooldown stays.
+            PhysGrabber bob = GameWorld.FindPlayer("Bob").physGrabber;
+            bob.StartGrabbingPhysObject(GameWorld.Private<ValuableObject>(mimic, "_sabotageTarget").GetComponent<PhysGrabObject>());
+            Engine.Step(1f / 60f);
+            bob.ReleaseObject();
+            Assert.Equal(MimicAiState.BlendWithPlayers, mimic.CurrentState);
+            Assert.True(GameWorld.Private<float>(mimic, "_sabotageCooldownTimer") > 40f);
 
             // Ann stands 2 metres from the pit (x = 10), facing it with her back to the mimic; Bob is far away.
             GameWorld.Move("Ann", 8f, 0f, 90f);

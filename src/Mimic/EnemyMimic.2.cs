@@ -299,7 +299,7 @@ public sealed class EnemyMimic : MonoBehaviour
                 TransitionTo(MimicAiState.Stunned);
             }
         }
-        else if (SemiFunc.EnemyForceLeave(_enemy) && _state != MimicAiState.Retreat && _state != MimicAiState.Despawn)
+        else if (SemiFunc.EnemyForceLeave(_enemy) && _state != MimicAiState.Retreat && _state != MimicAiState.Despawn && _state != MimicAiState.OpenDoor)
         {
             TransitionTo(MimicAiState.Retreat);
         }
@@ -934,11 +934,11 @@ public sealed class EnemyMimic : MonoBehaviour
             return;
         }
 
-        // After arriving or 8.5 s a new roam point is picked, but the state timer is not reset, so
-        // after 8.5 s this repicks every frame.
+        // After arriving or 8.5 s since the last pick a new roam point is picked.
         if (ReachedDestination(1.3f) || _stateTimer > 8.5f)
         {
             _hasDestination = false;
+            _stateTimer = 0f;
         }
     }
 
@@ -980,8 +980,8 @@ public sealed class EnemyMimic : MonoBehaviour
         if (pgo != null && pgo.playerGrabbing != null && pgo.playerGrabbing.Count > 0)
         {
             // A short cooldown when a player grabs the target first keeps the next scan from
-            // reselecting it at once.
-            _sabotageCooldownTimer = 4.0f;
+            // reselecting it at once; after the break the configured cooldown stays.
+            _sabotageCooldownTimer = Mathf.Max(_sabotageCooldownTimer, 4.0f);
             TransitionTo(MimicAiState.BlendWithPlayers);
             return;
         }
@@ -990,7 +990,8 @@ public sealed class EnemyMimic : MonoBehaviour
         if (IsObservedByAnyLivingPlayer(transform.position) || IsObservedByAnyLivingPlayer(targetPos))
         {
             _isFakeGrabbing = false;
-            _sabotageCooldownTimer = 4.5f;
+            // After the break the configured cooldown stays.
+            _sabotageCooldownTimer = Mathf.Max(_sabotageCooldownTimer, 4.5f);
             PlayerAvatar victim = FindNearestLivingPlayer(transform.position, 24f);
             if (victim != null)
             {
@@ -1387,13 +1388,15 @@ public sealed class EnemyMimic : MonoBehaviour
         // count again from the start.
         _state = _doorStateBefore;
         _stateTimer = 0f;
-        // The EnemyState mapping repeats the one in TransitionTo for Investigate, SabotageValuable
-        // and HazardPush.
+        // The EnemyState mapping repeats the one in TransitionTo for Investigate, Retreat, Despawn,
+        // SabotageValuable and HazardPush.
         _enemy.CurrentState = _state == MimicAiState.Investigate
             ? EnemyState.Investigate
-            : (_state == MimicAiState.SabotageValuable || _state == MimicAiState.HazardPush
-                ? EnemyState.Sleeping
-                : EnemyState.Roaming);
+            : (_state == MimicAiState.Retreat || _state == MimicAiState.Despawn
+                ? EnemyState.Despawn
+                : (_state == MimicAiState.SabotageValuable || _state == MimicAiState.HazardPush
+                    ? EnemyState.Sleeping
+                    : EnemyState.Roaming));
         BroadcastNetworkState();
     }
 

@@ -1770,8 +1770,8 @@ namespace RepoMimicMod.Mimic
         /// <summary>
         /// Breaks a chosen valuable unseen. It aborts when the item is gone, worth 0.5 or less, or
         /// committed to extraction. A player holding the item ends the attempt with a 4 second
-        /// cooldown. The mimic walks up to 1.85 metres, then runs a short timeline of lift, break
-        /// and exit.
+        /// cooldown, or keeps the configured one that the first break started. The mimic walks up
+        /// to 1.85 metres, then runs a short timeline of lift, break and exit.
         /// </summary>
         private void TickSabotageValuable()
         {
@@ -1788,7 +1788,7 @@ namespace RepoMimicMod.Mimic
             var phys = RepoReflection.GetValuablePhysGrabObject(_sabotageTarget);
             if (phys != null && phys.playerGrabbing != null && phys.playerGrabbing.Count > 0)
             {
-                _sabotageCooldownTimer = 4.0f;
+                _sabotageCooldownTimer = Mathf.Max(_sabotageCooldownTimer, 4.0f);
                 TransitionTo(MimicAiState.BlendWithPlayers);
                 return;
             }

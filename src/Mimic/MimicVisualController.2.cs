@@ -87,6 +87,7 @@ namespace RepoMimicMod.Mimic
         private Transform _beamOriginTransform;
         private LineRenderer _beamLineRenderer;
         private Material _beamMaterial;
+        private readonly List<Material> _hurtTintMaterials = new List<Material>();
         private Vector2 _beamScrollSpeed = new Vector2(-1.5f, 0f);
         private Vector3 _beamMidSmooth;
 
@@ -200,6 +201,12 @@ namespace RepoMimicMod.Mimic
                 Destroy(_beamMaterial);
                 _beamMaterial = null;
             }
+
+            for (int i = 0; i < _hurtTintMaterials.Count; i++)
+            {
+                Destroy(_hurtTintMaterials[i]);
+            }
+            _hurtTintMaterials.Clear();
 
             _beamLineRenderer = null;
             _availableAnimParams.Clear();
@@ -617,6 +624,7 @@ namespace RepoMimicMod.Mimic
                     // lookup above, so both share one instance.
                     Material instanced = r.material;
                     instancedMats.Add(instanced);
+                    _hurtTintMaterials.Add(instanced);
                 }
             }
         }
@@ -1175,8 +1183,8 @@ namespace RepoMimicMod.Mimic
 
         private void OnDestroy()
         {
-            // Clearing on destroy also frees the beam material copy, which is not part of the rig
-            // hierarchy.
+            // Clearing on destroy also frees the beam and hurt-tint material copies, which are not
+            // part of the rig hierarchy.
             ClearDisguise();
         }
     }

@@ -101,6 +101,11 @@ namespace RepoMimicMod.Mimic
         private LineRenderer _beamLineRenderer;
         private Material _beamMaterial;
         /// <summary>
+        /// The per-renderer hurt-tint copies BindRenderersToEnemyHealth made, destroyed with the
+        /// disguise.
+        /// </summary>
+        private readonly List<Material> _hurtTintMaterials = new List<Material>();
+        /// <summary>
         /// Texture offset change per second for the beam material, scaled by dt when applied.
         /// </summary>
         private Vector2 _beamScrollSpeed = new Vector2(-1.5f, 0f);
@@ -408,12 +413,18 @@ namespace RepoMimicMod.Mimic
             _nameShowTimeTotalResetTimer = 0f;
 
             // The beam material was created with new Material and is not destroyed with the rig
-            // GameObject, so it is destroyed here. The line renderer itself goes with _visualRoot.
+            // GameObject, so it is destroyed here, as are the hurt-tint copies. The line renderer
+            // itself goes with _visualRoot.
             if (_beamMaterial != null)
             {
                 Destroy(_beamMaterial);
                 _beamMaterial = null;
             }
+            for (int i = 0; i < _hurtTintMaterials.Count; i++)
+            {
+                Destroy(_hurtTintMaterials[i]);
+            }
+            _hurtTintMaterials.Clear();
             _beamLineRenderer = null;
 
             // Parameter hashes belong to the old controller; clearing them makes UpdateAnimator
@@ -1405,6 +1416,7 @@ namespace RepoMimicMod.Mimic
                     Material instanced = ren.material;
                     instanced.SetColor(hurtColor, hurtColorValue);
                     instancedMaterials.Add(instanced);
+                    _hurtTintMaterials.Add(instanced);
                 }
             }
         }
@@ -2489,7 +2501,7 @@ namespace RepoMimicMod.Mimic
 
         /// <summary>
         /// Clearing on destroy removes the name tag, which lives outside this hierarchy, and the
-        /// beam material copy.
+        /// beam and hurt-tint material copies.
         /// </summary>
         private void OnDestroy()
         {

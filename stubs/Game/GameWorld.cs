@@ -144,7 +144,7 @@ public static partial class GameWorld
         visuals.animator = visualsRoot.gameObject.AddComponent<Animator>();
         visualsRoot.gameObject.AddComponent<PlayerCosmetics>().colorsEquipped = new[] { index };
         Transform body = Child(visualsRoot, "Body", new Vector3(0f, 0.6f, 0f));
-        body.gameObject.AddComponent<MeshRenderer>();
+        body.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Player Avatar"));
         visuals.leanTransform = body;
         visuals.tiltTransform = Child(body, "Tilt", Vector3.zero);
         visuals.legTwistTransform = Child(body, "Legs", new Vector3(0f, -0.3f, 0f));
