@@ -10,7 +10,7 @@ using static RepoMimicMod.Tests.TestWorld;
 
 namespace RepoMimicMod.Tests
 {
-    /// <summary>The mimic in the level (J5, J6, J7, J10): disguise, behaviour, voice, animation events.</summary>
+    /// <summary>The mimic in the level: disguise, behaviour, voice, animation events.</summary>
     public class MimicTests
     {
         private const int Rate = GameWorld.VoiceSampleRate;
@@ -50,7 +50,7 @@ namespace RepoMimicMod.Tests
         private static VoiceSnippet Snippet(int id, float[] samples) => new VoiceSnippet(id, "1", "Ann", Rate, samples, 1f, 0f);
 
         [Fact]
-        public void J5_MimicPlaysTheCopiedPlayersWordsAtItsIntervalsAndStopsOnDespawn()
+        public void MimicPlaysTheCopiedPlayersWordsAtItsIntervalsAndStopsOnDespawn()
         {
             EnemyMimic mimic = SpawnAfterSpeech();
             Assert.Equal(2, VoiceSnippetManager.Instance.TotalSnippetCount);
@@ -77,7 +77,7 @@ namespace RepoMimicMod.Tests
         }
 
         [Fact]
-        public void J6_MimicWearsAClonedRigAndTheCopiedPlayersNameTagWhichShowsWhileWatchedAndHidesOnDeath()
+        public void MimicWearsAClonedRigAndTheCopiedPlayersNameTagWhichShowsWhileWatchedAndHidesOnDeath()
         {
             EnemyMimic mimic = SpawnAfterSpeech();
             PlayerAvatar disguise = GameWorld.Private<PlayerAvatar>(mimic, "_disguisePlayer");
@@ -114,7 +114,7 @@ namespace RepoMimicMod.Tests
         }
 
         [Fact]
-        public void J7_HurtStunLeaveAndDeathLeadThroughTheirStates()
+        public void HurtStunLeaveAndDeathLeadThroughTheirStates()
         {
             EnemyMimic mimic = SpawnAfterSpeech();
             Assert.True(RunUntil(() => mimic.CurrentState == MimicAiState.BlendWithPlayers, 1f));
@@ -202,7 +202,7 @@ namespace RepoMimicMod.Tests
         }
 
         [Fact]
-        public void J10_AnimationEventsByNameOnTheRigPlayFootstepsAndPostureSounds()
+        public void AnimationEventsByNameOnTheRigPlayFootstepsAndPostureSounds()
         {
             EnemyMimic mimic = SpawnAfterSpeech();
             GameObject rig = GameWorld.MimicComponent("MimicVisualController").transform.Find("MimicPlayerRig").gameObject;

@@ -18,7 +18,7 @@ using static RepoMimicMod.Tests.TestWorld;
 
 namespace RepoMimicMod.Tests
 {
-    /// <summary>Multiplayer (J9): the master's mimic state, voice clips and play events reach a client's copy.</summary>
+    /// <summary>Multiplayer: the master's mimic state, voice clips and play events reach a client's copy.</summary>
     public class NetworkTests : IDisposable
     {
         private const string CaptureId = "tests.network.capture";
@@ -82,7 +82,7 @@ namespace RepoMimicMod.Tests
         }
 
         [Fact]
-        public void J9_ClientCopyOfTheMastersMimicTakesItsStateDisguiseAndVoice()
+        public void ClientCopyOfTheMastersMimicTakesItsStateDisguiseAndVoice()
         {
             // The master: only Bob has been heard, so its mimic takes Bob's look and plays his clip.
             EnemyMimic master = Mimic(heard: "Bob");
