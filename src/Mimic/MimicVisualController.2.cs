@@ -635,17 +635,17 @@ namespace RepoMimicMod.Mimic
         /// one, which is the highest surface in that span. Hits beyond the 16-entry buffer are
         /// dropped.
         /// </summary>
-        private Vector3 ResolveGroundedPosition(Vector3 targetXZ)
+        private Vector3 ResolveGroundedPosition(Vector3 position)
         {
             int hits = Physics.RaycastNonAlloc(
-                targetXZ + Vector3.up * 0.95f,
+                position + Vector3.up * 0.95f,
                 Vector3.down,
                 _groundHits,
                 3f,
                 _groundMask,
                 QueryTriggerInteraction.Ignore);
             float nearestDistance = float.MaxValue;
-            float groundedY = targetXZ.y;
+            float groundedY = position.y;
             bool foundGround = false;
 
             for (int i = 0; i < hits; i++)
@@ -667,8 +667,8 @@ namespace RepoMimicMod.Mimic
             _isGrounded = foundGround;
             // With no ground, the position passes through unchanged and _isGrounded becomes false,
             // which drives the Falling parameter.
-            if (!foundGround) return targetXZ;
-            return new Vector3(targetXZ.x, groundedY, targetXZ.z);
+            if (!foundGround) return position;
+            return new Vector3(position.x, groundedY, position.z);
         }
 
         private void UpdateBodyPlacementAndRotation(float dt, float planarSpeed, bool ragdollMode, Vector3 lookTarget, out float yawDeltaRate)

@@ -1059,12 +1059,12 @@ namespace RepoMimicMod.Mimic
                 // resolves Arm, then Hand.
                 for (int i = names.Count - 1; i >= 0 && resolved != null; i--)
                 {
-                    Transform byName = resolved.Find(names[i]);
-                    if (byName == null && siblingIndices[i] >= 0 && siblingIndices[i] < resolved.childCount)
+                    Transform nextChild = resolved.Find(names[i]);
+                    if (nextChild == null && siblingIndices[i] >= 0 && siblingIndices[i] < resolved.childCount)
                     {
-                        byName = resolved.GetChild(siblingIndices[i]);
+                        nextChild = resolved.GetChild(siblingIndices[i]);
                     }
-                    resolved = byName;
+                    resolved = nextChild;
                 }
 
                 // Ending on the clone root means the path was empty, which happens when the target
@@ -1383,7 +1383,7 @@ namespace RepoMimicMod.Mimic
             sharedMaterials.Clear();
             instancedMaterials.Clear();
 
-            int hurtColor = RepoReflection.Get(RepoReflection.EnemyHealthMaterialHurtColor, health, 0);
+            int hurtColorPropertyId = RepoReflection.Get(RepoReflection.EnemyHealthMaterialHurtColor, health, 0);
             Color hurtColorValue = RepoReflection.Get<Color>(RepoReflection.EnemyHealthHurtColor, health, default);
 
             Renderer[] allRenderers = rigRoot.GetComponentsInChildren<Renderer>(true);
@@ -1414,7 +1414,7 @@ namespace RepoMimicMod.Mimic
                     // property, identified by the int id read from health, is set to the hurt
                     // color.
                     Material instanced = ren.material;
-                    instanced.SetColor(hurtColor, hurtColorValue);
+                    instanced.SetColor(hurtColorPropertyId, hurtColorValue);
                     instancedMaterials.Add(instanced);
                     _hurtTintMaterials.Add(instanced);
                 }
@@ -1427,10 +1427,10 @@ namespace RepoMimicMod.Mimic
         /// hit is kept because RaycastNonAlloc results are not ordered. It returns the input with
         /// the hit's height, or the input unchanged when nothing was hit.
         /// </summary>
-        private Vector3 ResolveGroundedPosition(Vector3 targetXZ)
+        private Vector3 ResolveGroundedPosition(Vector3 position)
         {
             int hitCount = Physics.RaycastNonAlloc(
-                targetXZ + Vector3.up * 0.95f,
+                position + Vector3.up * 0.95f,
                 Vector3.down,
                 _groundHits,
                 3f,
@@ -1438,7 +1438,7 @@ namespace RepoMimicMod.Mimic
                 QueryTriggerInteraction.Ignore);
 
             float bestDistance = float.MaxValue;
-            float bestHitY = targetXZ.y;
+            float bestHitY = position.y;
             bool groundedThisFrame = false;
             for (int i = 0; i < hitCount; i++)
             {
@@ -1462,10 +1462,10 @@ namespace RepoMimicMod.Mimic
             _isGrounded = groundedThisFrame;
             if (!groundedThisFrame)
             {
-                return targetXZ;
+                return position;
             }
 
-            return new Vector3(targetXZ.x, bestHitY, targetXZ.z);
+            return new Vector3(position.x, bestHitY, position.z);
         }
 
         /// <summary>
@@ -1549,7 +1549,7 @@ namespace RepoMimicMod.Mimic
                 }
             }
 
-            float tumbleDiveYawPitch = 0f;
+            float tumbleDivePitch = 0f;
             float tumbleDiveYOffset = 0f;
             // Dive curve over progress 0..1. Height rises on a half sine to 0.34 at 0.225 and is
             // back to zero at 0.45. Forward pitch ramps from 0 to 72 degrees by 0.2, holds until
@@ -1564,22 +1564,22 @@ namespace RepoMimicMod.Mimic
                 }
                 if (p < 0.2f)
                 {
-                    tumbleDiveYawPitch = Mathf.Lerp(0f, 72f, p / 0.2f);
+                    tumbleDivePitch = Mathf.Lerp(0f, 72f, p / 0.2f);
                 }
                 else if (p < 0.72f)
                 {
-                    tumbleDiveYawPitch = 72f;
+                    tumbleDivePitch = 72f;
                 }
                 else
                 {
-                    tumbleDiveYawPitch = Mathf.Lerp(72f, 0f, (p - 0.72f) / 0.28f);
+                    tumbleDivePitch = Mathf.Lerp(72f, 0f, (p - 0.72f) / 0.28f);
                 }
             }
 
             // The dive offset and pitch are applied only to the rig and not stored in the smoothed
             // pose, so they vanish as soon as diving stops.
             _visualRoot.transform.position = _visualWorldPosition + Vector3.up * tumbleDiveYOffset;
-            _visualRoot.transform.rotation = _visualWorldRotation * Quaternion.Euler(tumbleDiveYawPitch, 0f, 0f);
+            _visualRoot.transform.rotation = _visualWorldRotation * Quaternion.Euler(tumbleDivePitch, 0f, 0f);
 
             // Yaw rate comes from the smoothed rotation without the dive pitch. DeltaAngle wraps,
             // so a move from 350 to 10 degrees counts as +20, which is 1200 degrees per second at
@@ -1696,11 +1696,11 @@ namespace RepoMimicMod.Mimic
                 Vector3 accel = (_smoothedPlanarVelocity - _prevPlanarVelocity) / dt;
                 Vector3 accelLocal = _visualRoot.transform.InverseTransformDirection(accel);
 
-                float yawLean = Mathf.Clamp(-accelLocal.x * 0.25f, -4f, 4f);
+                float rollLean = Mathf.Clamp(-accelLocal.x * 0.25f, -4f, 4f);
                 Quaternion targetLean = Quaternion.Euler(
                     Mathf.Clamp(accelLocal.z * 0.22f, -3.5f, 3.5f),
                     0f,
-                    yawLean);
+                    rollLean);
 
                 _leanTransform.localRotation = Quaternion.Slerp(_leanTransform.localRotation, targetLean, Mathf.Clamp01(dt * 10f));
             }
@@ -1956,13 +1956,13 @@ namespace RepoMimicMod.Mimic
             Quaternion desiredLocalRot = Quaternion.Inverse(eye.parent.rotation) * desiredWorldRot;
 
             Vector3 localEulerRaw = desiredLocalRot.eulerAngles;
-            float yawDelta = NormalizeSignedAngle(localEulerRaw.x);
-            float pitchDelta = NormalizeSignedAngle(localEulerRaw.y);
+            float localPitch = NormalizeSignedAngle(localEulerRaw.x);
+            float localYaw = NormalizeSignedAngle(localEulerRaw.y);
 
-            yawDelta = Mathf.Clamp(yawDelta, -28f, 28f);
-            pitchDelta = Mathf.Clamp(pitchDelta, -40f, 40f);
+            localPitch = Mathf.Clamp(localPitch, -28f, 28f);
+            localYaw = Mathf.Clamp(localYaw, -40f, 40f);
 
-            Quaternion targetLocal = Quaternion.Euler(yawDelta, pitchDelta, 0f);
+            Quaternion targetLocal = Quaternion.Euler(localPitch, localYaw, 0f);
             if (spring != null)
             {
                 eye.localRotation = SemiFunc.SpringQuaternionGet(spring, targetLocal, dt);
@@ -2137,12 +2137,12 @@ namespace RepoMimicMod.Mimic
                     float grabPitch = 0f;
                     if (_beamOriginTransform != null)
                     {
-                        Vector3 toGaze = grabTarget - _beamOriginTransform.position;
-                        float horizontal = new Vector2(toGaze.x, toGaze.z).magnitude;
+                        Vector3 toGrabTarget = grabTarget - _beamOriginTransform.position;
+                        float horizontal = new Vector2(toGrabTarget.x, toGrabTarget.z).magnitude;
                         // Grab pitch tracks 55% of the elevation from the beam origin to the grab
                         // target, capped at 25, with the horizontal distance floored at 0.25.
                         grabPitch = Mathf.Clamp(
-                            -Mathf.Atan2(toGaze.y, Mathf.Max(0.25f, horizontal)) * Mathf.Rad2Deg * 0.55f,
+                            -Mathf.Atan2(toGrabTarget.y, Mathf.Max(0.25f, horizontal)) * Mathf.Rad2Deg * 0.55f,
                             -25f,
                             25f);
                     }
@@ -2217,12 +2217,12 @@ namespace RepoMimicMod.Mimic
                     _beamMidSmooth = Vector3.Lerp(_beamMidSmooth, rawMid, Mathf.Clamp01(dt * 16f));
                 }
 
-                int segments = _beamLineRenderer.positionCount;
-                for (int i = 0; i < segments; i++)
+                int pointCount = _beamLineRenderer.positionCount;
+                for (int i = 0; i < pointCount; i++)
                 {
                     // Quadratic Bézier from origin to target through the smoothed control point; t
                     // runs from 0 to 1 in 15 equal steps over 16 points.
-                    float t = i / (float)(segments - 1);
+                    float t = i / (float)(pointCount - 1);
                     float oneMinusT = 1f - t;
                     Vector3 pos = oneMinusT * oneMinusT * p1
                                   + 2f * oneMinusT * t * _beamMidSmooth
@@ -2348,12 +2348,12 @@ namespace RepoMimicMod.Mimic
                 ? Vector3.Lerp(_nameFollowTarget, followPos, Mathf.Clamp01(dt * 30f))
                 : followPos;
 
-            float targetYBelow = targetTransform.position.y - _visualWorldPosition.y + 0.35f;
-            float lerpSpeed = Mathf.Abs(_nameFollowTargetY - targetYBelow) > 0.2f ? 20f : 3f;
+            float targetHeightAboveFeet = targetTransform.position.y - _visualWorldPosition.y + 0.35f;
+            float lerpSpeed = Mathf.Abs(_nameFollowTargetY - targetHeightAboveFeet) > 0.2f ? 20f : 3f;
 
             _nameFollowTargetY = _hasNameFollowTarget
-                ? Mathf.Lerp(_nameFollowTargetY, targetYBelow, Mathf.Clamp01(dt * lerpSpeed))
-                : targetYBelow;
+                ? Mathf.Lerp(_nameFollowTargetY, targetHeightAboveFeet, Mathf.Clamp01(dt * lerpSpeed))
+                : targetHeightAboveFeet;
 
             _hasNameFollowTarget = true;
 
