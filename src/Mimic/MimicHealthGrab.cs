@@ -117,9 +117,9 @@ public class MimicHealthGrab : MonoBehaviour
 
         // Without a visual pose, the grab point sits 0.85 units above the enemy's pivot with the
         // enemy's rotation.
-        if (_visuals != null && _visuals.TryGetHealthGrabPose(out var pose, out var rotation))
+        if (_visuals != null && _visuals.TryGetHealthGrabPose(out var position, out var rotation))
         {
-            transform.SetPositionAndRotation(pose, rotation);
+            transform.SetPositionAndRotation(position, rotation);
         }
         else if (_enemy != null)
         {

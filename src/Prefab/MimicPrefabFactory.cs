@@ -721,10 +721,10 @@ namespace RepoMimicMod.Prefab
             // the tier's own list is used. A tier outside 1 to 3 then matches no list, or only
             // list 2 when adjacent tiers are on.
             int tier = MimicConfig.DifficultyTier.Value;
-            bool also = MimicConfig.AlsoSpawnInAdjacentTiers.Value;
-            SyncSetupInList(EnemyDirector.instance.enemiesDifficulty1, tier == 1 || (also && tier == 2));
-            SyncSetupInList(EnemyDirector.instance.enemiesDifficulty2, tier == 2 || also);
-            SyncSetupInList(EnemyDirector.instance.enemiesDifficulty3, tier == 3 || (also && tier == 2));
+            bool alsoAdjacentTiers = MimicConfig.AlsoSpawnInAdjacentTiers.Value;
+            SyncSetupInList(EnemyDirector.instance.enemiesDifficulty1, tier == 1 || (alsoAdjacentTiers && tier == 2));
+            SyncSetupInList(EnemyDirector.instance.enemiesDifficulty2, tier == 2 || alsoAdjacentTiers);
+            SyncSetupInList(EnemyDirector.instance.enemiesDifficulty3, tier == 3 || (alsoAdjacentTiers && tier == 2));
         }
 
         /// <summary>

@@ -72,8 +72,8 @@ namespace RepoMimicMod.Voice
             if (MimicConfig.EnableVoiceCapture.Value && MimicConfig.CaptureLocalVoice.Value && buf != null && buf.Length > 0)
             {
                 var buffer = VoiceSnippetManager.Instance.GetOrCreateBuffer(_steamId, _speakerName);
-                // PushMonoShort downmixes all channels, so a multi-channel buffer is fine here.
-                buffer.PushMonoShort(buf, _channels, _sampleRate);
+                // PushInterleavedShort downmixes all channels, so a multi-channel buffer is fine here.
+                buffer.PushInterleavedShort(buf, _channels, _sampleRate);
             }
             return buf;
         }

@@ -119,7 +119,7 @@ namespace RepoMimicMod.Voice
             PushMonoFloat(mono, sampleRate);
         }
 
-        public void PushMonoShort(short[] samples, int channels, int sampleRate)
+        public void PushInterleavedShort(short[] samples, int channels, int sampleRate)
         {
             if (samples == null || samples.Length == 0 || channels <= 0 || sampleRate <= 0)
             {

@@ -117,7 +117,7 @@ namespace RepoMimicMod.Voice
             PushMonoFloat(mono, sampleRate);
         }
 
-        public void PushMonoShort(short[] samples, int channels, int sampleRate)
+        public void PushInterleavedShort(short[] samples, int channels, int sampleRate)
         {
             if (samples == null || samples.Length == 0 || channels <= 0 || sampleRate <= 0) return;
 
@@ -399,7 +399,7 @@ namespace RepoMimicMod.Voice
             // of 0.35; for example, 0.6 s scores 0.65.
             float lengthScore = seconds >= 1.0f && seconds <= 3.2f ? 1.0f : Math.Max(0.35f, 1f - Math.Abs(seconds - 2f) * 0.25f);
             // Equals min(1, 0.6 + rms/0.02 × 0.4); for example, an RMS of 0.01 scores 0.8.
-            float levelScore = Math.Min(1f, 0.6f + rms / 0.02f * HangoverSeconds);
+            float levelScore = Math.Min(1f, 0.6f + rms / 0.02f * 0.4f);
             // Crest factors up to 5.5 score crest/3, clamped to 0.45–1; from 5.5 to 8.5 the score
             // falls linearly from 1 to 0.7, so 7 scores 0.85; above 8.5 it scores 0.7.
             float crestFactor = peak / Math.Max(0.001f, rms);
@@ -420,9 +420,9 @@ namespace RepoMimicMod.Voice
             float clipScore = Math.Max(0.3f, 1f - (float)clipCount / len * 20f);
             qualityScore = lengthScore * levelScore * crestScore * clipScore;
 
-            float targetPeak = 0.26f;
+            float targetRms = 0.26f;
             // The gain brings RMS to 0.26, capped at 36×; for example, an RMS of 0.01 gets 26×.
-            float gain = Math.Min(36f, targetPeak / rms);
+            float gain = Math.Min(36f, targetRms / rms);
             // The fade covers a quarter of the clip, up to 400 samples (25 ms).
             int fadeSamples = Math.Min(len / 4, 400);
             for (int i = 0; i < len; i++)

@@ -54,7 +54,7 @@ namespace RepoMimicMod.Voice
     }
 
     /// <summary>
-    /// Same as the float processor for 16-bit frames; PushMonoShort scales samples to the -1..1
+    /// Same as the float processor for 16-bit frames; PushInterleavedShort scales samples to the -1..1
     /// float range and averages the channels.
     /// </summary>
     public sealed class MimicShortVoiceProcessor : IProcessor<short>
@@ -77,7 +77,7 @@ namespace RepoMimicMod.Voice
             if (MimicConfig.EnableVoiceCapture.Value && MimicConfig.CaptureLocalVoice.Value && buf != null && buf.Length > 0)
             {
                 var buffer = VoiceSnippetManager.Instance.GetOrCreateBuffer(_steamId, _speakerName);
-                buffer.PushMonoShort(buf, _channels, _sampleRate);
+                buffer.PushInterleavedShort(buf, _channels, _sampleRate);
             }
             return buf;
         }
