@@ -36,7 +36,7 @@ public sealed class EnemyMimic : MonoBehaviour
     private float _sabotageCooldownTimer = 8f;
     private float _hazardPushCooldownTimer = 10f;
     private float _blendPauseTimer;
-    private float _nextPostureFlipTime;
+    private float _nextIdleGazeTime;
     private float _nextNetworkSyncTime;
     private float _sabotageWindupTimer;
     private bool _sabotageExecuted;
@@ -80,7 +80,7 @@ public sealed class EnemyMimic : MonoBehaviour
     private Vector3 _desiredLookTarget;
     private float _nextGazeSweepTime;
     private float _gazeOffsetYaw;
-    private float _gazeOffsetPitch;
+    private float _gazeOffsetHeight;
 
     private bool _isCrouching;
     private bool _isSprinting;
@@ -2237,9 +2237,9 @@ public sealed class EnemyMimic : MonoBehaviour
             return;
         }
 
-        if (Time.time >= _nextPostureFlipTime)
+        if (Time.time >= _nextIdleGazeTime)
         {
-            _nextPostureFlipTime = Time.time + Random.Range(1.4f, 3.2f);
+            _nextIdleGazeTime = Time.time + Random.Range(1.4f, 3.2f);
             if (Random.value < 0.55f)
             {
                 _desiredLookTarget = anchorPos + Vector3.up * 1.35f;
@@ -2312,17 +2312,17 @@ public sealed class EnemyMimic : MonoBehaviour
             if (sweepChance < 0.45f)
             {
                 _gazeOffsetYaw = Random.Range(-18f, 18f);
-                _gazeOffsetPitch = Random.Range(-0.25f, 0.20f);
+                _gazeOffsetHeight = Random.Range(-0.25f, 0.20f);
             }
             else
             {
                 _gazeOffsetYaw = Random.Range(-6f, 6f);
-                _gazeOffsetPitch = 0f;
+                _gazeOffsetHeight = 0f;
             }
         }
 
         Vector3 gazeForward = Quaternion.Euler(0f, _gazeOffsetYaw, 0f) * forward;
-        _desiredLookTarget = transform.position + gazeForward * 6f + Vector3.up * (1.35f + _gazeOffsetPitch);
+        _desiredLookTarget = transform.position + gazeForward * 6f + Vector3.up * (1.35f + _gazeOffsetHeight);
     }
 
     private bool TryLookAtTalkingPlayer(bool requireInFront = false, Vector3 moveForward = default)

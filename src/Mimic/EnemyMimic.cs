@@ -81,7 +81,7 @@ namespace RepoMimicMod.Mimic
         /// <summary>
         /// Time.time at which LookAtInterestingNearby may pick a new idle gaze point.
         /// </summary>
-        private float _nextPostureFlipTime;
+        private float _nextIdleGazeTime;
         /// <summary>
         /// Time.time at which the periodic broadcast in UpdateMasterAi is due. Every
         /// BroadcastNetworkState call pushes it 0.16 seconds ahead, so an event-driven send also
@@ -183,7 +183,7 @@ namespace RepoMimicMod.Mimic
         /// SetTravelGaze.
         /// </summary>
         private float _gazeOffsetYaw;
-        private float _gazeOffsetPitch;
+        private float _gazeOffsetHeight;
 
         /// <summary>
         /// Posture flags that drive the visuals. BroadcastNetworkState packs them into bits 1, 2,
@@ -2170,10 +2170,10 @@ namespace RepoMimicMod.Mimic
                         perp.Normalize();
                         // A push that clearly agrees with that tangent, beyond 0.15, keeps its
                         // sign. An unclear one is biased upward and slightly toward the mimic.
-                        float dir = Vector3.Dot(perp, pushDir);
-                        if (Mathf.Abs(dir) > 0.15f)
+                        float alignment = Vector3.Dot(perp, pushDir);
+                        if (Mathf.Abs(alignment) > 0.15f)
                         {
-                            pushDir = (dir >= 0f) ? perp : -perp;
+                            pushDir = (alignment >= 0f) ? perp : -perp;
                         }
                         else
                         {
@@ -2285,7 +2285,7 @@ namespace RepoMimicMod.Mimic
             // The director's list is used when present; otherwise every ValuableObject in the
             // scene is searched.
             var valuableList = ValuableDirector.instance != null ? ValuableDirector.instance.valuableList : null;
-            IList<ValuableObject> candidates = (valuableList != null) ? (IList<ValuableObject>)valuableList : FindObjectsByType<ValuableObject>(FindObjectsSortMode.None);
+            IList<ValuableObject> candidates = (valuableList != null) ? valuableList : FindObjectsByType<ValuableObject>(FindObjectsSortMode.None);
             if (candidates == null || candidates.Count == 0)
             {
                 return false;
@@ -2468,8 +2468,8 @@ namespace RepoMimicMod.Mimic
         private bool TryGetNearestHazardDirection(Vector3 playerPos, out Vector3 hazardDir)
         {
             hazardDir = Vector3.zero;
-            float bestDist = 4.4f * 4.4f;
-            bool foundPhysicalPit = false;
+            float bestDistSq = 4.4f * 4.4f;
+            bool foundHazard = false;
 
             if (_deathPits != null)
             {
@@ -2482,12 +2482,12 @@ namespace RepoMimicMod.Mimic
 
                     Vector3 diff = pit.transform.position - playerPos;
                     diff.y = 0f;
-                    float dist = diff.sqrMagnitude;
-                    if (dist > 0.05f && dist < bestDist)
+                    float distSq = diff.sqrMagnitude;
+                    if (distSq > 0.05f && distSq < bestDistSq)
                     {
-                        bestDist = dist;
+                        bestDistSq = distSq;
                         hazardDir = diff.normalized;
-                        foundPhysicalPit = true;
+                        foundHazard = true;
                     }
                 }
             }
@@ -2503,12 +2503,12 @@ namespace RepoMimicMod.Mimic
 
                     Vector3 diff = hurtCol.transform.position - playerPos;
                     diff.y = 0f;
-                    float dist = diff.sqrMagnitude;
-                    if (dist > 0.05f && dist < bestDist)
+                    float distSq = diff.sqrMagnitude;
+                    if (distSq > 0.05f && distSq < bestDistSq)
                     {
-                        bestDist = dist;
+                        bestDistSq = distSq;
                         hazardDir = diff.normalized;
-                        foundPhysicalPit = true;
+                        foundHazard = true;
                     }
                 }
             }
@@ -2524,18 +2524,18 @@ namespace RepoMimicMod.Mimic
 
                     Vector3 diff = trap.transform.position - playerPos;
                     diff.y = 0f;
-                    float dist = diff.sqrMagnitude;
-                    if (dist > 0.05f && dist < bestDist)
+                    float distSq = diff.sqrMagnitude;
+                    if (distSq > 0.05f && distSq < bestDistSq)
                     {
-                        bestDist = dist;
+                        bestDistSq = distSq;
                         hazardDir = diff.normalized;
-                        foundPhysicalPit = true;
+                        foundHazard = true;
                     }
                 }
             }
 
             // A real hazard always wins over the drop probe below.
-            if (foundPhysicalPit)
+            if (foundHazard)
             {
                 return true;
             }
@@ -2544,9 +2544,9 @@ namespace RepoMimicMod.Mimic
             // metres up it casts 4.5 metres down, and the first direction with no floor within 3.7
             // metres below foot level counts as a drop.
             LayerMask obsMask = SemiFunc.LayerMaskGetVisionObstruct();
-            for (int degree = 0; degree < 8; degree++)
+            for (int directionIndex = 0; directionIndex < 8; directionIndex++)
             {
-                float angleRad = degree * 45f * Mathf.Deg2Rad;
+                float angleRad = directionIndex * 45f * Mathf.Deg2Rad;
                 Vector3 dir = new Vector3(Mathf.Cos(angleRad), 0f, Mathf.Sin(angleRad));
                 Vector3 probeOrigin = playerPos + (dir * 2.6f) + Vector3.up * 0.8f;
 
@@ -2619,7 +2619,7 @@ namespace RepoMimicMod.Mimic
             float discoveryR = MimicConfig.UnobservedMinPlayerDistance.Value;
             float discoverySq = discoveryR * discoveryR;
             LayerMask visionMask = SemiFunc.LayerMaskGetVisionObstruct();
-            Vector3 targetHead = worldPoint + Vector3.up * 0.85f;
+            Vector3 raisedPoint = worldPoint + Vector3.up * 0.85f;
 
             foreach (PlayerAvatar player in players)
             {
@@ -2629,7 +2629,7 @@ namespace RepoMimicMod.Mimic
                 }
 
                 Vector3 playerHead = player.transform.position + Vector3.up * 1.35f;
-                Vector3 dir = targetHead - playerHead;
+                Vector3 dir = raisedPoint - playerHead;
                 float distSq = dir.sqrMagnitude;
 
                 // Players this close always count, even with a wall in between.
@@ -3106,7 +3106,7 @@ namespace RepoMimicMod.Mimic
         {
             bool needsSeparationFromDisguise = HasOtherLivingPlayerBesidesDisguise() && IsPlayerValidTarget(_disguisePlayer);
             Vector3 avoidPos = needsSeparationFromDisguise ? _disguisePlayer.transform.position : Vector3.zero;
-            Vector3 closestSeparatePoint = anchorPos;
+            Vector3 farthestSeparatePoint = anchorPos;
             float separateDist = -1f;
 
             for (int attempt = 0; attempt < 8; attempt++)
@@ -3132,12 +3132,12 @@ namespace RepoMimicMod.Mimic
                     if (dFromDisguise > separateDist)
                     {
                         separateDist = dFromDisguise;
-                        closestSeparatePoint = hit.position;
+                        farthestSeparatePoint = hit.position;
                     }
                 }
             }
 
-            return closestSeparatePoint;
+            return farthestSeparatePoint;
         }
 
         /// <summary>
@@ -3152,18 +3152,18 @@ namespace RepoMimicMod.Mimic
                 return;
             }
 
-            if (Time.time >= _nextPostureFlipTime)
+            if (Time.time >= _nextIdleGazeTime)
             {
-                _nextPostureFlipTime = Time.time + Random.Range(1.4f, 3.2f);
+                _nextIdleGazeTime = Time.time + Random.Range(1.4f, 3.2f);
                 if (Random.value < 0.55f)
                 {
                     _desiredLookTarget = anchorPos + Vector3.up * 1.35f;
                 }
                 else
                 {
-                    float a = Random.Range(0f, Mathf.PI * 2f);
+                    float angle = Random.Range(0f, Mathf.PI * 2f);
                     float height = Random.Range(0.55f, 1.55f);
-                    _desiredLookTarget = transform.position + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * 5f + Vector3.up * height;
+                    _desiredLookTarget = transform.position + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * 5f + Vector3.up * height;
                 }
             }
         }
@@ -3227,18 +3227,18 @@ namespace RepoMimicMod.Mimic
                 if (Random.value < 0.45f)
                 {
                     _gazeOffsetYaw = Random.Range(-18f, 18f);
-                    _gazeOffsetPitch = Random.Range(-0.25f, 0.2f);
+                    _gazeOffsetHeight = Random.Range(-0.25f, 0.2f);
                 }
                 else
                 {
                     _gazeOffsetYaw = Random.Range(-6f, 6f);
-                    _gazeOffsetPitch = 0f;
+                    _gazeOffsetHeight = 0f;
                 }
             }
 
             Quaternion yaw = Quaternion.Euler(0f, _gazeOffsetYaw, 0f);
             Vector3 dir = yaw * travelForward;
-            _desiredLookTarget = transform.position + dir * 6f + Vector3.up * (1.35f + _gazeOffsetPitch);
+            _desiredLookTarget = transform.position + dir * 6f + Vector3.up * (1.35f + _gazeOffsetHeight);
         }
 
         /// <summary>
@@ -3374,7 +3374,7 @@ namespace RepoMimicMod.Mimic
         private ValuableObject FindNearbyValuable(float radius)
         {
             var valuableList = ValuableDirector.instance != null ? ValuableDirector.instance.valuableList : null;
-            IList<ValuableObject> candidates = (valuableList != null) ? (IList<ValuableObject>)valuableList : FindObjectsByType<ValuableObject>(FindObjectsSortMode.None);
+            IList<ValuableObject> candidates = (valuableList != null) ? valuableList : FindObjectsByType<ValuableObject>(FindObjectsSortMode.None);
             if (candidates == null || candidates.Count == 0)
             {
                 return null;
@@ -3440,7 +3440,7 @@ namespace RepoMimicMod.Mimic
             float maxSq = radius * radius;
             PhysGrabCart best = null;
             // Starting the best distance at the squared radius also acts as the range limit.
-            float bestDist = maxSq;
+            float bestDistSq = maxSq;
 
             foreach (PhysGrabCart cart in _levelCarts)
             {
@@ -3449,10 +3449,10 @@ namespace RepoMimicMod.Mimic
                     continue;
                 }
 
-                float dist = (cart.transform.position - transform.position).sqrMagnitude;
-                if (dist < bestDist)
+                float distSq = (cart.transform.position - transform.position).sqrMagnitude;
+                if (distSq < bestDistSq)
                 {
-                    bestDist = dist;
+                    bestDistSq = distSq;
                     best = cart;
                 }
             }
@@ -3493,9 +3493,9 @@ namespace RepoMimicMod.Mimic
                     continue;
                 }
 
-                bool isConnected = RepoReflection.Get(RepoReflection.PhysGrabHingeBroken, hinge, false) ||
+                bool isBroken = RepoReflection.Get(RepoReflection.PhysGrabHingeBroken, hinge, false) ||
                                    RepoReflection.Get(RepoReflection.PhysGrabHingeDead, hinge, false);
-                if (isConnected)
+                if (isBroken)
                 {
                     continue;
                 }
@@ -3900,8 +3900,7 @@ namespace RepoMimicMod.Mimic
             }
 
             // The point is read through reflection, with the zero vector as the fallback.
-            Vector3 point = RepoReflection.Get(RepoReflection.EnemyInvestigateTriggeredPosition, _stateInvestigate, Vector3.zero);
-            _destination = point;
+            _destination = RepoReflection.Get(RepoReflection.EnemyInvestigateTriggeredPosition, _stateInvestigate, Vector3.zero);
             _hasDestination = true;
             TransitionTo(MimicAiState.Investigate);
         }
