@@ -52,7 +52,7 @@ public sealed class EnemyMimic : MonoBehaviour
 
     // Open closed containers (closets/crates) as a plausible human action.
     private PhysGrabHinge _inspectContainer;
-    private Vector3 _containerTangentDir;
+    private Vector3 _containerPushDir;
     private float _containerInitialAngle;
     private bool _containerUnlatched;
     private bool _containerFlippedDir;
@@ -540,7 +540,7 @@ public sealed class EnemyMimic : MonoBehaviour
                 break;
             case BlendActivity.OpenContainer:
                 _inspectContainer = nearbyContainer;
-                _containerTangentDir = Vector3.zero;
+                _containerPushDir = Vector3.zero;
                 _containerInitialAngle = 0f;
                 _containerUnlatched = false;
                 _containerFlippedDir = false;
@@ -840,7 +840,7 @@ public sealed class EnemyMimic : MonoBehaviour
             _isSprinting = false;
             // A zero vector marks the push direction as not yet initialised. It starts as the
             // horizontal direction from the mimic to the container.
-            if (_containerTangentDir == Vector3.zero)
+            if (_containerPushDir == Vector3.zero)
             {
                 HingeJoint joint0 = RepoReflection.Get<HingeJoint>(RepoReflection.PhysGrabHingeJoint, _inspectContainer);
                 _containerInitialAngle = joint0 != null ? joint0.angle : 0f;
@@ -851,7 +851,7 @@ public sealed class EnemyMimic : MonoBehaviour
                     toSelf = transform.forward;
                 }
 
-                _containerTangentDir = toSelf.normalized;
+                _containerPushDir = toSelf.normalized;
             }
 
             _containerOpenElapsed += dt;
@@ -860,7 +860,7 @@ public sealed class EnemyMimic : MonoBehaviour
             bool applyForce = _containerOpenElapsed >= 0.16f;
             float containerAngle = ApplyHingeOpenStep(
                 _inspectContainer, _containerOpenElapsed, 14f, applyForce && _containerOpenElapsed < 0.9f,
-                ref _containerUnlatched, ref _containerFlippedDir, ref _containerTangentDir, _containerInitialAngle,
+                ref _containerUnlatched, ref _containerFlippedDir, ref _containerPushDir, _containerInitialAngle,
                 out Vector3 handlePoint);
             _desiredLookTarget = handlePoint;
             _grabTarget = handlePoint;

@@ -128,7 +128,7 @@ namespace RepoMimicMod.Mimic
         /// Per-attempt state for opening a container. It is passed by reference into
         /// ApplyHingeOpenStep and reset whenever OpenContainer is chosen.
         /// </summary>
-        private Vector3 _containerTangentDir;
+        private Vector3 _containerPushDir;
         private float _containerInitialAngle;
         private bool _containerUnlatched;
         private bool _containerFlippedDir;
@@ -858,7 +858,7 @@ namespace RepoMimicMod.Mimic
                     break;
                 case BlendActivity.OpenContainer:
                     _inspectContainer = container;
-                    _containerTangentDir = Vector3.zero;
+                    _containerPushDir = Vector3.zero;
                     _containerInitialAngle = 0f;
                     _containerUnlatched = false;
                     _containerFlippedDir = false;
@@ -914,8 +914,8 @@ namespace RepoMimicMod.Mimic
                 // Example: with the anchor 20 metres east, the centre lies 7 metres east, and the
                 // point falls 3.5 to 8.25 metres from it, since PickCasualBlendPointNear caps the
                 // ring at 75 percent of the maximum.
-                Vector3 anchorPos = Vector3.Lerp(transform.position, _anchorPlayer.transform.position, 0.35f);
-                _destination = PickCasualBlendPointNear(anchorPos, 3.5f, 11f);
+                Vector3 searchCentre = Vector3.Lerp(transform.position, _anchorPlayer.transform.position, 0.35f);
+                _destination = PickCasualBlendPointNear(searchCentre, 3.5f, 11f);
                 _hasDestination = true;
                 _isFakeGrabbing = false;
                 if (!_isCrouching)
@@ -1269,7 +1269,7 @@ namespace RepoMimicMod.Mimic
             if (progress < 0.82f)
             {
                 float push = progress / 0.82f;
-                float currentForce = Mathf.Lerp(6.4f, 0.4f, push);
+                float diveSpeed = Mathf.Lerp(6.4f, 0.4f, push);
 
                 // Each frame the goal is 2 metres ahead snapped to the navmesh within 1.5 metres.
                 // Without navmesh there it falls back to a raw point 0.8 metres ahead.
@@ -1282,7 +1282,7 @@ namespace RepoMimicMod.Mimic
                     _destination = transform.position + (_tumbleDiveDir * 0.8f);
                 }
 
-                MoveAgentWithSpeed(_destination, currentForce);
+                MoveAgentWithSpeed(_destination, diveSpeed);
             }
             else
             {
@@ -1394,10 +1394,10 @@ namespace RepoMimicMod.Mimic
                 {
                     if (pit != null && pit.gameObject.activeInHierarchy)
                     {
-                        float physDist = (pit.transform.position - farHit.position).sqrMagnitude;
+                        float pitDistSq = (pit.transform.position - farHit.position).sqrMagnitude;
                         // Squared distance 16 means any active death pit within 4 metres of the
                         // landing point cancels the dive.
-                        if (physDist < 16f)
+                        if (pitDistSq < 16f)
                         {
                             return false;
                         }
@@ -1484,14 +1484,14 @@ namespace RepoMimicMod.Mimic
                 _anchorPlayer = PickAnchorPlayer();
                 _isLookingAtMap = false;
                 _isFakeGrabbing = false;
-                _disguiseAvoidDest = PickDistanceAwayFromDisguise();
+                _disguiseAvoidDest = PickPointAwayFromDisguise();
             }
             else
             {
                 _disguiseAvoidHoldTimer -= Time.deltaTime;
                 if (Vector3.Distance(transform.position, _disguiseAvoidDest) <= 1.25f)
                 {
-                    _disguiseAvoidDest = PickDistanceAwayFromDisguise();
+                    _disguiseAvoidDest = PickPointAwayFromDisguise();
                 }
             }
 
@@ -1508,7 +1508,7 @@ namespace RepoMimicMod.Mimic
         /// the anchor, if that lies at least 12 metres from the copied player. Otherwise it keeps
         /// whichever sample ends up farthest from the copied player.
         /// </summary>
-        private Vector3 PickDistanceAwayFromDisguise()
+        private Vector3 PickPointAwayFromDisguise()
         {
             Vector3 disguiseWorldPos = _disguisePlayer.transform.position;
             Vector3 awayDir = transform.position - disguiseWorldPos;
@@ -1538,10 +1538,10 @@ namespace RepoMimicMod.Mimic
             // away is returned.
             for (int attempt = 0; attempt < 8; attempt++)
             {
-                float sign = attempt == 0 ? 0f : Random.Range(-70f, 70f);
-                Vector3 dir = Quaternion.Euler(0f, sign, 0f) * awayDir;
-                float shove = Random.Range(8f, 15f);
-                Vector3 probePoint = transform.position + dir * shove;
+                float yawOffset = attempt == 0 ? 0f : Random.Range(-70f, 70f);
+                Vector3 dir = Quaternion.Euler(0f, yawOffset, 0f) * awayDir;
+                float probeDistance = Random.Range(8f, 15f);
+                Vector3 probePoint = transform.position + dir * probeDistance;
 
                 if (NavMesh.SamplePosition(probePoint, out NavMeshHit hit, 3f, NavMesh.AllAreas))
                 {
@@ -1625,18 +1625,18 @@ namespace RepoMimicMod.Mimic
 
                 // The starting angle and push direction are taken once, on the first close frame;
                 // a zero push direction marks that they are not set yet.
-                if (_containerTangentDir == Vector3.zero)
+                if (_containerPushDir == Vector3.zero)
                 {
                     var hJoint = RepoReflection.Get<HingeJoint>(RepoReflection.PhysGrabHingeJoint, _inspectContainer, null);
                     _containerInitialAngle = hJoint != null ? hJoint.angle : 0f;
 
-                    Vector3 tangent = containerPos - transform.position;
-                    tangent.y = 0f;
-                    if (tangent.sqrMagnitude < 0.01f)
+                    Vector3 toContainer = containerPos - transform.position;
+                    toContainer.y = 0f;
+                    if (toContainer.sqrMagnitude < 0.01f)
                     {
-                        tangent = transform.forward;
+                        toContainer = transform.forward;
                     }
-                    _containerTangentDir = tangent.normalized;
+                    _containerPushDir = toContainer.normalized;
                 }
 
                 _containerOpenElapsed += dt;
@@ -1645,7 +1645,7 @@ namespace RepoMimicMod.Mimic
                 // The first 0.16 seconds are a reach, during which ApplyHingeOpenStep does
                 // nothing.
                 bool applyForce = _containerOpenElapsed >= 0.16f;
-                float angle = ApplyHingeOpenStep(_inspectContainer, _containerOpenElapsed, 14f, applyForce && _containerOpenElapsed < 0.9f, ref _containerUnlatched, ref _containerFlippedDir, ref _containerTangentDir, _containerInitialAngle, out Vector3 handlePoint);
+                float angle = ApplyHingeOpenStep(_inspectContainer, _containerOpenElapsed, 14f, applyForce && _containerOpenElapsed < 0.9f, ref _containerUnlatched, ref _containerFlippedDir, ref _containerPushDir, _containerInitialAngle, out Vector3 handlePoint);
                 _desiredLookTarget = handlePoint;
                 _grabTarget = handlePoint;
 
