@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -66,8 +65,6 @@ namespace UnityEngine
     /// </summary>
     public sealed class AudioSource : Behaviour, ICloneAware
     {
-        private static readonly Dictionary<Type, MethodInfo> FilterMethods = new Dictionary<Type, MethodInfo>();
-
         private bool _playing, _paused, _streaming;
         private double _position;      // in clip frames
         private double _frameCarry;    // fractional output frames carried between frames
@@ -198,20 +195,8 @@ namespace UnityEngine
             foreach (var mb in gameObject.components.OfType<MonoBehaviour>().ToList())
             {
                 if (!mb || !mb.isActiveAndEnabled) continue;
-                MethodInfo m = FilterMethod(mb.GetType());
-                if (m == null) continue;
-                try { m.Invoke(mb, new object[] { data, 1 }); }
-                catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException); }
+                Engine.Message(mb, "OnAudioFilterRead", data, 1);
             }
-        }
-
-        private static MethodInfo FilterMethod(Type type)
-        {
-            if (FilterMethods.TryGetValue(type, out var m)) return m;
-            for (Type t = type; t != null && m == null; t = t.BaseType)
-                m = t.GetMethod("OnAudioFilterRead", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
-                    null, new[] { typeof(float[]), typeof(int) }, null);
-            return FilterMethods[type] = m;
         }
     }
 }

@@ -30,21 +30,22 @@ namespace UnityEngine
             Time.frameCount = 0;
         }
 
-        internal static MethodInfo Find(Type type, string name)
+        /// <summary>The script's method of that name taking those argument types, as Unity finds a message's receiver (each message has one signature).</summary>
+        internal static MethodInfo Find(Type type, string name, Type[] parameters)
         {
             if (Methods.TryGetValue((type, name), out var m)) return m;
             for (Type t = type; t != null && m == null; t = t.BaseType)
-                m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, parameters, null);
             return Methods[(type, name)] = m;
         }
 
-        internal static void Message(MonoBehaviour mb, string name)
+        internal static void Message(MonoBehaviour mb, string name, params object[] args)
         {
-            MethodInfo m = Find(mb.GetType(), name);
+            MethodInfo m = Find(mb.GetType(), name, Type.GetTypeArray(args));
             if (m == null) return;
             try
             {
-                object r = m.Invoke(mb, null);
+                object r = m.Invoke(mb, args);
                 if (r is IEnumerator e && (name == "Start" || m.ReturnType == typeof(IEnumerator))) mb.StartCoroutine(e);
             }
             catch (TargetInvocationException ex)

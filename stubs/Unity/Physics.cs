@@ -215,7 +215,7 @@ namespace UnityEngine
         {
             foreach (MonoBehaviour mb in g.components.OfType<MonoBehaviour>().ToList())
                 if (mb.isActiveAndEnabled)
-                    mb.GetType().GetMethod("OnCollisionEnter", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, new[] { typeof(Collision) }, null)?.Invoke(mb, new object[] { collision });
+                    Engine.Message(mb, "OnCollisionEnter", collision);
         }
 
         /// <summary>Records that two colliders do not collide (there is no contact simulation to apply it to).</summary>
