@@ -3494,7 +3494,7 @@ namespace RepoMimicMod.Mimic
                 }
 
                 bool isBroken = RepoReflection.Get(RepoReflection.PhysGrabHingeBroken, hinge, false) ||
-                                   RepoReflection.Get(RepoReflection.PhysGrabHingeDead, hinge, false);
+                                RepoReflection.Get(RepoReflection.PhysGrabHingeDead, hinge, false);
                 if (isBroken)
                 {
                     continue;

@@ -261,10 +261,10 @@ namespace RepoMimicMod.Voice
                 var snippet = candidates[i];
                 float sinceLastPlayed = now - snippet.LastPlayedRealtime;
                 // The weight is q = 0.65 + 0.35 × QualityScore, times a recency factor: 0.12 if
-                // the clip was played within 12 s, otherwise sinceLastPlayed/30 capped at 1.5, with a floor of
-                // 0.15 on the product. For example, a never-played clip of quality 1 weighs 1.5,
-                // and the same clip played 5 s ago weighs max(0.15, 0.12) = 0.15, ten times less
-                // likely.
+                // the clip was played within 12 s, otherwise sinceLastPlayed/30 capped at 1.5, with a
+                // floor of 0.15 on the product. For example, a never-played clip of quality 1
+                // weighs 1.5, and the same clip played 5 s ago weighs max(0.15, 0.12) = 0.15, ten
+                // times less likely.
                 float repeatPenalty = sinceLastPlayed < 12f ? 0.12f : Math.Min(1.5f, sinceLastPlayed / 30f);
                 float q = 0.65f + 0.35f * snippet.QualityScore;
                 float w = Math.Max(0.15f, q * repeatPenalty);

@@ -105,7 +105,6 @@ public class PlayerHealth : MonoBehaviour
     {
         health = Mathf.Max(0, health - Mathf.Max(0, damage));
     }
-
 }
 
 /// <summary>The point on a player that others grab to take health from them.</summary>
